@@ -24,7 +24,6 @@ using LormeDor.Plugin.Front.UDS.Processors;
 using LormeDor.Plugin.Front.UDS.Properties;
 using LormeDor.Plugin.Front.UDS.Ui;
 using LormeDor.Plugin.Front.UDS.WebApi.DeliveryOrders;
-using LormeDor.Plugin.Front.UDS.WebApi.Impl;
 using LormeDor.Plugin.Front.UDS.WPFs;
 using LormeDor.Plugin.Front.UDS.WPFs.UdsSettings;
 using Get.Component.ExternalDataComponent;

@@ -121,13 +121,13 @@ namespace LormeDor.Plugin.Front.UDS.BonusSystemService
 		public static bool IsPointsAccrueAvailable(WebApiModels.ClientInfo clientInfo) => clientInfo.User.Participant.DiscountRate == 0m;
 
 		/// <summary>
-		/// Write-off needs a valid ignorable-products sum and either a card search or a phone
+		/// Write-off needs a valid ignorable-products sum and either a code search or a phone
 		/// search with WriteOffPointsByPhone enabled.
 		/// </summary>
 		public static bool IsPointsWriteOffAvailable(ClientSearchData clientSearchData, IOrder order)
 		{
 			return IgnorableProductGroupHelper.Current.IsIgnorableProductsSumValid(order) &&
-				(clientSearchData.SearchType == ClientSearch.ByCard || (clientSearchData.SearchType == ClientSearch.ByPhoneNumber && AppSettings.Default.WriteOffPointsByPhone));
+				(clientSearchData.SearchType == ClientSearch.ByCode || (clientSearchData.SearchType == ClientSearch.ByPhoneNumber && AppSettings.Default.WriteOffPointsByPhone));
 		}
 
 		/// <summary>

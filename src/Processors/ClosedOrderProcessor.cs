@@ -7,7 +7,6 @@ using Resto.Front.Api.Data.Organization;
 using LormeDor.Plugin.Front.UDS.BonusSystemService;
 using LormeDor.Plugin.Front.UDS.Exceptions;
 using LormeDor.Plugin.Front.UDS.Helpers;
-using LormeDor.Plugin.Front.UDS.Extensions;
 using Resto.Front.Api.Data.Payments;
 using LormeDor.Plugin.Front.UDS.WebApi.BonusSystem.Models;
 using LormeDor.Plugin.Front.UDS.WebApi.BonusSystem;

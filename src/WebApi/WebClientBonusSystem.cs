@@ -4,8 +4,6 @@ using System.Net;
 using System.Net.Http;
 using LormeDor.Plugin.Front.UDS.Exceptions;
 using LormeDor.Plugin.Front.UDS.Helpers;
-using LormeDor.Plugin.Front.UDS.PluginSettings;
-using LormeDor.Plugin.Front.UDS.PluginSettings.Models;
 using LormeDor.Plugin.Front.UDS.WebApi.BonusSystem;
 using LormeDor.Plugin.Front.UDS.WebApi.BonusSystem.Models;
 using Newtonsoft.Json;

@@ -14,7 +14,7 @@ namespace LormeDor.Plugin.Front.UDS.WebApi
         /// synchronously and parsed, so a body that is not JSON makes the parse throw before the
         /// WebException.
         /// </summary>
-        public static void ThrowWebException(string message, HttpResponseMessage response, string sourceData, ResponseErrorDto? responseError = null)
+        public static void ThrowWebException(string message, HttpResponseMessage response, string sourceData = null, ResponseErrorDto? responseError = null)
         {
             if (responseError == null)
             {

@@ -15,7 +15,6 @@ namespace LormeDor.Plugin.Front.UDS.WebApi.DeliveryOrders
     using Resto.Front.Api.Data.Brd;
     using Resto.Front.Api.Data.Common;
     using Resto.Front.Api.Data.Orders;
-    using Resto.Front.Api.Data.Orders.Payments;
     using Resto.Front.Api.Data.Organization;
     using Resto.Front.Api.Data.Payments;
     using Resto.Front.Api.Data.Security;

@@ -1,0 +1,45 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using LormeDor.Plugin.Front.UDS;
+using Newtonsoft.Json;
+using Resto.Front.Api;
+using Resto.Front.Api.Terminal;
+using Xunit;
+
+namespace LormeDor.Plugin.Front.UDS.Tests
+{
+	/// <summary>
+	/// One stand-in terminal and one plug-in, created as the host creates it, for the whole run:
+	/// the plug-in keeps static state. Dialogs are answered from Answers.
+	/// </summary>
+	public class PluginFixture : IDisposable
+	{
+		public PluginFixture()
+		{
+			DataFolder = Path.Combine(Path.GetTempPath(), "uds-tests-" + Guid.NewGuid().ToString("N"));
+			var data = TerminalData.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TerminalData.json"));
+			Terminal = new Terminal(data, DataFolder, new ScriptedViewManager(() => Answers.Count > 0 ? Answers.Dequeue() : "", Shown.Add));
+			Terminal.Install();
+			WriteUdsData("http://127.0.0.1:1/");
+			Plugin = (IFrontPlugin)Activator.CreateInstance(typeof(UDSPlugin));
+		}
+
+		public string DataFolder { get; }
+		public Terminal Terminal { get; }
+		public IFrontPlugin Plugin { get; }
+		public Queue<string> Answers { get; } = new Queue<string>();
+		public List<string> Shown { get; } = new List<string>();
+		public string UdsDataPath => Path.Combine(DataFolder, "UDSData.json");
+
+		public void WriteUdsData(string url)
+			=> File.WriteAllText(UdsDataPath, JsonConvert.SerializeObject(new UDSData { Login = "partner", Password = "secret", Url = url }));
+
+		public void Dispose() => Plugin.Dispose();
+	}
+
+	[CollectionDefinition("plugin")]
+	public class PluginCollection : ICollectionFixture<PluginFixture>
+	{
+	}
+}
