@@ -173,6 +173,12 @@ namespace LormeDor.Plugin.Front.UDS
 						"UDS отвязать гостя от заказа",
 						DeleteGuestInformation));
 
+					var unassignClientButton = PluginContext.Operations.AddButtonToPaymentScreen("UDS отвязать гостя", false, false,
+						UnassignClientButton.Action);
+					UnassignClientButton.SetButtonId(unassignClientButton.buttonId);
+					_subscriptions.Add(unassignClientButton.subscription);
+					_subscriptions.Add(PluginContext.Notifications.NavigatingToPaymentScreen.Subscribe(o => UnassignClientButton.UpdateState(o.Item1, o.Item3)));
+
 					if (AppSettings.Default.UseUDSDelivery)
 					{
 						_subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu(

@@ -147,8 +147,8 @@ namespace LormeDor.Plugin.Front.UDS.Ui
         }
 
         /// <summary>
-        /// Phone lookup. A null clientInfo is still dereferenced when the sum cache and bonus data
-        /// are written, before the null check below.
+        /// Phone lookup. A phone the service does not know gives a null clientInfo: zero figures are
+        /// stored and the balance window gets the data of a new client.
         /// </summary>
         private static void OnPhoneInputed(IOrder order, IOperationService operationService, PhoneInputDialogResult phoneResult, bool enableBtnCancel = true)
         {
@@ -164,7 +164,7 @@ namespace LormeDor.Plugin.Front.UDS.Ui
                 order = ExternalDataHelper.GetUpdatedOrder(order);
                 // The phone result is cached with an empty code, so a later refresh takes the
                 // phone branch.
-                ExternalDataAddOrUpdate(order, operationService, ExternalDataOrdersSumCacheKey, (String.Empty,phoneResult, order.ResultSum, clientInfo.Purchase.DiscountAmount));
+                ExternalDataAddOrUpdate(order, operationService, ExternalDataOrdersSumCacheKey, (String.Empty,phoneResult, order.ResultSum, clientInfo?.Purchase.DiscountAmount ?? 0));
 
             order = ExternalDataHelper.GetUpdatedOrder(order);
                 if (ExternalDataHelper.ExternalDataContains(order, OrderBonusesCache.ExternalDataOrdersBonusCache))
@@ -179,12 +179,12 @@ namespace LormeDor.Plugin.Front.UDS.Ui
             order = ExternalDataHelper.GetUpdatedOrder(order);
                 ExternalDataAddOrUpdate(order, operationService, OrderBonusesCache.ExternalDataOrdersBonusCache, new BonusData()
                 {
-                    AvailablePointsToWriteOff = clientInfo.Purchase.MaxPoints,
-                    Balance = clientInfo.Purchase.Points,
-                    ClientName = clientInfo.User.DisplayName,
+                    AvailablePointsToWriteOff = clientInfo?.Purchase.MaxPoints ?? 0,
+                    Balance = clientInfo?.Purchase.Points ?? 0,
+                    ClientName = clientInfo?.User.DisplayName ?? "Новый пользователь",
                     ClientSearchData = clientSearchData,
-                    DiscountAmount = clientInfo.Purchase.DiscountAmount,
-                    PointsToWriteOff = clientInfo.Purchase.Total
+                    DiscountAmount = clientInfo?.Purchase.DiscountAmount ?? 0,
+                    PointsToWriteOff = clientInfo?.Purchase.Total ?? 0
                 });
 
                 order = ExternalDataHelper.GetUpdatedOrder(order);

@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using LormeDor.Plugin.Front.UDS;
 using Newtonsoft.Json;
 using Resto.Front.Api;
 using Resto.Front.Api.Terminal;
+using UdsServer;
 using Xunit;
 
 namespace LormeDor.Plugin.Front.UDS.Tests
@@ -21,10 +24,22 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			var data = TerminalData.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TerminalData.json"));
 			Terminal = new Terminal(data, DataFolder, new ScriptedViewManager(() => Answers.Count > 0 ? Answers.Dequeue() : "", Shown.Add));
 			Terminal.Install();
-			WriteUdsData("http://127.0.0.1:1/");
+			Uds = new UdsService(UdsState.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UdsData.json")));
+			Uds.Start($"http://127.0.0.1:{FreePort()}/");
+			WriteUdsData(Uds.Prefix);
 			Plugin = (IFrontPlugin)Activator.CreateInstance(typeof(UDSPlugin));
 		}
 
+		private static int FreePort()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
+		}
+
+		public UdsService Uds { get; }
 		public string DataFolder { get; }
 		public Terminal Terminal { get; }
 		public IFrontPlugin Plugin { get; }
@@ -35,7 +50,11 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 		public void WriteUdsData(string url)
 			=> File.WriteAllText(UdsDataPath, JsonConvert.SerializeObject(new UDSData { Login = "partner", Password = "secret", Url = url }));
 
-		public void Dispose() => Plugin.Dispose();
+		public void Dispose()
+		{
+			Plugin.Dispose();
+			Uds.Dispose();
+		}
 	}
 
 	[CollectionDefinition("plugin")]
