@@ -1,6 +1,8 @@
 // Stand-in of the terminal's screen: creates the in-memory terminal from a JSON data file, loads the
-// plug-in (in its own AppDomain, configured by the plug-in's .dll.config) and performs one cashier
-// action per line of standard input, printing what the terminal shows.
+// plug-in and performs one cashier action per line of standard input, printing what the terminal
+// shows. The plug-in's configuration is the program's own (FrontHost.exe.config, built from the
+// stand-in LormeDor.Plugin.Front.UDS.dll.config): Mono reads application settings from the entry
+// program's configuration only.
 using System;
 using System.Globalization;
 using System.IO;
@@ -16,7 +18,7 @@ namespace FrontHost
 {
 	public static class Program
 	{
-		private const string Usage = "FrontHost [data.json] [data folder] [plug-in dll] [plug-in config]";
+		private const string Usage = "FrontHost [data.json] [data folder] [plug-in dll]";
 
 		private const string Help = @"Действия кассира:
   open [common|courier|pickup] [телефон]   открыть заказ (он становится текущим)
@@ -43,17 +45,10 @@ namespace FrontHost
 			var dataFile = Path.GetFullPath(args.Length > 0 ? args[0] : Path.Combine("stubs", "FrontHost", "TerminalData.json"));
 			var dataFolder = Path.GetFullPath(args.Length > 1 ? args[1] : Path.Combine("stubs", "FrontHost", "bin", "data"));
 			var pluginPath = Path.GetFullPath(args.Length > 2 ? args[2] : Path.Combine("src", "bin", "Debug", "net48", "LormeDor.Plugin.Front.UDS.dll"));
-			var config = Path.GetFullPath(args.Length > 3 ? args[3] : Path.Combine("stubs", "FrontHost", "LormeDor.Plugin.Front.UDS.dll.config"));
-			if (!File.Exists(dataFile) || !File.Exists(pluginPath) || !File.Exists(config))
+			if (!File.Exists(dataFile) || !File.Exists(pluginPath))
 			{
 				Console.Error.WriteLine(Usage);
 				return 2;
-			}
-			if (AppDomain.CurrentDomain.FriendlyName != "plugin")
-			{
-				var setup = new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(pluginPath), ConfigurationFile = config };
-				var domain = AppDomain.CreateDomain("plugin", null, setup);
-				return domain.ExecuteAssembly(Assembly.GetExecutingAssembly().Location, new[] { dataFile, dataFolder, pluginPath, config });
 			}
 			return Run(dataFile, dataFolder, pluginPath);
 		}

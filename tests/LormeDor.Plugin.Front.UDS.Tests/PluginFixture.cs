@@ -1,6 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.ComponentModel;
+using System.Configuration;
 using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using System.Xml.Serialization;
 using System.Net;
 using System.Net.Sockets;
 using LormeDor.Plugin.Front.UDS;
@@ -24,10 +30,30 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			var data = TerminalData.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TerminalData.json"));
 			Terminal = new Terminal(data, DataFolder, new ScriptedViewManager(() => Answers.Count > 0 ? Answers.Dequeue() : "", Shown.Add));
 			Terminal.Install();
+			ApplySettings(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
 			Uds = new UdsService(UdsState.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UdsData.json")));
 			Uds.Start($"http://127.0.0.1:{FreePort()}/");
 			WriteUdsData(Uds.Prefix);
 			Plugin = (IFrontPlugin)Activator.CreateInstance(typeof(UDSPlugin));
+		}
+
+		/// <summary>
+		/// Mono reads application settings from the entry program's configuration only, and a test
+		/// run has none, so the plug-in's settings are set from this assembly's configuration.
+		/// </summary>
+		private static void ApplySettings(string configPath)
+		{
+			var settings = (ApplicationSettingsBase)typeof(UDSPlugin).Assembly.GetType("LormeDor.Plugin.Front.UDS.Properties.AppSettings")
+				.GetProperty("Default").GetValue(null);
+			foreach (var setting in XDocument.Load(configPath).Descendants("setting"))
+			{
+				var name = (string)setting.Attribute("name");
+				var type = settings.Properties[name].PropertyType;
+				var value = setting.Element("value");
+				settings[name] = type == typeof(StringCollection)
+					? (object)new XmlSerializer(type).Deserialize(value.Elements().First().CreateReader())
+					: TypeDescriptor.GetConverter(type).ConvertFromInvariantString(value.Value);
+			}
 		}
 
 		private static int FreePort()

@@ -26,7 +26,9 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 		{
 			var terminal = _host.Terminal;
 			Assert.Subset(terminal.PluginMenuButtons.ToHashSet(), MenuButtons.ToHashSet());
+			Assert.Contains("UDS: Получить доставки", terminal.PluginMenuButtons);
 			Assert.Contains("UDS отвязать гостя от заказа", terminal.OrderEditButtons);
+			Assert.Contains(terminal.PaymentScreenButtons, b => b.Caption == "UDS отвязать гостя");
 			Assert.Contains(terminal.PaymentProcessors, p => p is PaymentProcessor && p.PaymentSystemKey == "UDS");
 
 			var settings = File.ReadAllText(_host.UdsDataPath);
