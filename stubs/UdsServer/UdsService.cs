@@ -43,8 +43,13 @@ namespace UdsServer
 
 		public UdsState State { get; }
 		public string Prefix { get; private set; }
-		/// <summary>Requests as "METHOD path?query", for a look at what the plug-in asked.</summary>
-		public List<string> Requests { get; } = new List<string>();
+		/// <summary>Requests as "METHOD path?query body", for a look at what the plug-in asked.</summary>
+		private List<string> Requests { get; } = new List<string>();
+
+		public string[] RequestLog()
+		{
+			lock (_sync) return Requests.ToArray();
+		}
 
 		public void Start(string prefix)
 		{
@@ -69,7 +74,7 @@ namespace UdsServer
 				{
 					return;
 				}
-				ThreadPool.QueueUserWorkItem(_ => Serve(context));
+				new Thread(() => Serve(context)) { IsBackground = true }.Start();
 			}
 		}
 
@@ -97,7 +102,7 @@ namespace UdsServer
 				request.InputStream.CopyTo(bytes);
 				lock (_sync)
 				{
-					Requests.Add($"{request.HttpMethod} {request.Url.PathAndQuery}");
+					Requests.Add($"{request.HttpMethod} {request.Url.PathAndQuery} {(path.StartsWith("uploads/") ? "" : Encoding.UTF8.GetString(bytes.ToArray()))}");
 					body = Route(request.HttpMethod, path, request.QueryString, bytes.ToArray(), request.Headers["Authorization"]);
 				}
 			}
@@ -110,6 +115,11 @@ namespace UdsServer
 			{
 				status = 400;
 				body = new JObject { ["errorCode"] = "badRequest", ["message"] = e.Message };
+			}
+			catch (Exception e)
+			{
+				status = 500;
+				body = new JObject { ["errorCode"] = "internalError", ["message"] = e.Message };
 			}
 			var answer = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(body));
 			try
@@ -283,7 +293,7 @@ namespace UdsServer
 			var receipt = (JObject)request["receipt"] ?? throw new Reply(400, "badRequest", "receipt is required");
 			Participant participant;
 			var code = (string)request["code"];
-			var phone = (string)request["participant"]?["phone"];
+			var phone = (string)(request["participant"] as JObject)?["phone"];
 			if (!string.IsNullOrEmpty(code))
 				participant = ByCode(code);
 			else if (!string.IsNullOrEmpty(phone))

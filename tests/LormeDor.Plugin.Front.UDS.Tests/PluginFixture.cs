@@ -9,6 +9,7 @@ using System.Xml.Linq;
 using System.Xml.Serialization;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using LormeDor.Plugin.Front.UDS;
 using Newtonsoft.Json;
 using Resto.Front.Api;
@@ -26,6 +27,8 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 	{
 		public PluginFixture()
 		{
+			// The plug-in blocks pool threads on its HTTP calls, and here the service is in the same process.
+			ThreadPool.SetMinThreads(64, 64);
 			DataFolder = Path.Combine(Path.GetTempPath(), "uds-tests-" + Guid.NewGuid().ToString("N"));
 			var data = TerminalData.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TerminalData.json"));
 			Terminal = new Terminal(data, DataFolder, new ScriptedViewManager(() => Answers.Count > 0 ? Answers.Dequeue() : "", Shown.Add));
