@@ -83,6 +83,14 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 		{
 			Plugin.Dispose();
 			Uds.Dispose();
+			try
+			{
+				Directory.Delete(DataFolder, true);
+			}
+			catch (IOException)
+			{
+				// a background task of the plug-in still writes there
+			}
 		}
 	}
 

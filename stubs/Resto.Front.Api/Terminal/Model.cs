@@ -83,7 +83,7 @@ namespace Resto.Front.Api.Terminal
 	{
 		public Guid? ParentId { get; set; }
 		[JsonIgnore]
-		internal TerminalData Data { get; set; }
+		public TerminalData Data { get; set; }
 		public IReadOnlyList<IProductGroup> GetChildGroups() => Data.Groups.Where(g => g.ParentId == Id).ToList();
 		public IReadOnlyList<IProduct> GetChildProducts() => Data.Products.Where(p => p.GroupId == Id).ToList();
 		public IProductGroup TryGetParent() => Data.Groups.FirstOrDefault(g => g.Id == ParentId);
