@@ -63,6 +63,7 @@ namespace FrontHost
 
 			var terminal = new Terminal(TerminalData.Load(dataFile), dataFolder, new ScriptedViewManager(Console.ReadLine, Console.WriteLine));
 			terminal.Output += Console.WriteLine;
+			terminal.Logged += Console.Error.WriteLine;
 			terminal.Install();
 
 			var pluginType = LoadableTypes(Assembly.LoadFrom(pluginPath)).First(t => typeof(IFrontPlugin).IsAssignableFrom(t) && !t.IsAbstract);
