@@ -292,6 +292,8 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			Assert.True(Enabled());
 			Assert.True(T.PressPaymentScreenButton("UDS отвязать гостя", order));
 			WaitUntil(() => order.Discounts.Count == 0 && Bonus(order) == null);
+			// The caches are cleared in the background: the state follows at the latest when the screen opens again.
+			T.ShowPaymentScreen(order);
 			Assert.False(Enabled());
 		}
 
