@@ -44,6 +44,14 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			Assert.True(T.CloseOrder(order));
 		}
 
+		/// <summary>Closes a UDS guest's order and waits until it is sent and its guest caches are cleared.</summary>
+		private ulong CloseAndSend(Order order)
+		{
+			PayRestAndClose(order);
+			WaitUntil(() => Stored<SentTransactionData>(order, SentTransactionsCache.SentTransactionsKey) != null && Bonus(order) == null);
+			return Stored<SentTransactionData>(order, SentTransactionsCache.SentTransactionsKey).TransactionId;
+		}
+
 		[Fact]
 		public void Job7_LookupByPhone_StoresSumsGuestAndOrderData()
 		{
@@ -221,10 +229,8 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 		{
 			var before = Guest(Maria).Points;
 			var order = OrderWithPoints(100, ("Борщ", 2));
-			PayRestAndClose(order);
+			var transaction = CloseAndSend(order);
 			Assert.Equal(before - 100 + 20, Guest(Maria).Points);
-			WaitUntil(() => Stored<SentTransactionData>(order, SentTransactionsCache.SentTransactionsKey) != null);
-			var transaction = Stored<SentTransactionData>(order, SentTransactionsCache.SentTransactionsKey).TransactionId;
 
 			var storno = T.StornoOrder(order);
 			Assert.Equal(order.Id, storno.StornedOrderId);
@@ -244,8 +250,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			Assert.Equal(before, Guest(Maria).Points);
 
 			var order = OrderWithPoints(100, ("Борщ", 2));
-			PayRestAndClose(order);
-			WaitUntil(() => Stored<SentTransactionData>(order, SentTransactionsCache.SentTransactionsKey) != null);
+			CloseAndSend(order);
 			var messages = T.Messages.Count;
 			Host.Uds.State.Password = "changed";
 			try
