@@ -83,7 +83,12 @@ namespace FrontHost
 					{
 						case "": break;
 						case "help": Console.WriteLine(Help); break;
-						case "quit": plugin.Dispose(); return 0;
+						case "quit":
+							// What the plug-in's running timers report while the program ends is not shown.
+							terminal.Output -= Console.WriteLine;
+							terminal.Logged -= Console.Error.WriteLine;
+							plugin.Dispose();
+							return 0;
 						case "open":
 							var parts = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 							var type = parts.FirstOrDefault() == "courier" ? OrderServiceTypes.DeliveryByCourier
