@@ -40,14 +40,18 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			Plugin = (IFrontPlugin)Activator.CreateInstance(typeof(UDSPlugin));
 		}
 
+		/// <summary>The plug-in's (internal) AppSettings.Default.</summary>
+		public static ApplicationSettingsBase PluginSettings
+			=> (ApplicationSettingsBase)typeof(UDSPlugin).Assembly.GetType("LormeDor.Plugin.Front.UDS.Properties.AppSettings")
+				.GetProperty("Default").GetValue(null);
+
 		/// <summary>
 		/// Mono reads application settings from the entry program's configuration only, and a test
 		/// run has none, so the plug-in's settings are set from this assembly's configuration.
 		/// </summary>
 		private static void ApplySettings(string configPath)
 		{
-			var settings = (ApplicationSettingsBase)typeof(UDSPlugin).Assembly.GetType("LormeDor.Plugin.Front.UDS.Properties.AppSettings")
-				.GetProperty("Default").GetValue(null);
+			var settings = PluginSettings;
 			foreach (var setting in XDocument.Load(configPath).Descendants("setting"))
 			{
 				var name = (string)setting.Attribute("name");

@@ -89,8 +89,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 		/// <summary>Changes one of the plug-in's settings until disposed.</summary>
 		protected IDisposable Setting(string name, object value)
 		{
-			var settings = (ApplicationSettingsBase)typeof(UDSPlugin).Assembly.GetType("LormeDor.Plugin.Front.UDS.Properties.AppSettings")
-				.GetProperty("Default").GetValue(null);
+			var settings = PluginFixture.PluginSettings;
 			var before = settings[name];
 			settings[name] = value;
 			return new Restore(() => settings[name] = before);

@@ -53,9 +53,11 @@ namespace Resto.Front.Api.Terminal
 			return order;
 		}
 
-		public Product FindProduct(string nameOrId)
-			=> Data.Products.FirstOrDefault(p => p.Id.ToString() == nameOrId || string.Equals(p.Name, nameOrId, StringComparison.OrdinalIgnoreCase))
-				?? throw new InvalidOperationException($"Блюдо '{nameOrId}' не найдено.");
+		private static T FindByNameOrId<T>(IEnumerable<T> items, string nameOrId, string notFound) where T : NamedEntity
+			=> items.FirstOrDefault(i => i.Id.ToString() == nameOrId || string.Equals(i.Name, nameOrId, StringComparison.OrdinalIgnoreCase))
+				?? throw new InvalidOperationException(notFound);
+
+		public Product FindProduct(string nameOrId) => FindByNameOrId(Data.Products, nameOrId, $"Блюдо '{nameOrId}' не найдено.");
 
 		/// <summary>Adds a product (in a size of its scale, if given); a compound product becomes a compound item.</summary>
 		public void AddItem(Order order, Product product, decimal amount, string sizeName = null)
@@ -131,9 +133,7 @@ namespace Resto.Front.Api.Terminal
 		private IPaymentProcessor ProcessorOf(IPaymentType type)
 			=> type.Kind == PaymentTypeKind.External ? PaymentProcessors.FirstOrDefault(p => p.PaymentSystemKey == ((PaymentType)type).PaymentSystemKey) : null;
 
-		public PaymentType FindPaymentType(string nameOrId)
-			=> Data.PaymentTypes.FirstOrDefault(p => p.Id.ToString() == nameOrId || string.Equals(p.Name, nameOrId, StringComparison.OrdinalIgnoreCase))
-				?? throw new InvalidOperationException($"Тип оплаты '{nameOrId}' не найден.");
+		public PaymentType FindPaymentType(string nameOrId) => FindByNameOrId(Data.PaymentTypes, nameOrId, $"Тип оплаты '{nameOrId}' не найден.");
 
 		/// <summary>
 		/// Adds a payment; one of a plug-in's payment system goes through its CollectData and
@@ -173,13 +173,13 @@ namespace Resto.Front.Api.Terminal
 				return false;
 			}
 			var paid = new List<(IPaymentProcessor, PaymentItem)>();
-			foreach (var item in order.Payments.OfType<PaymentItem>().Where(p => p.Status != PaymentStatus.Processed).ToList())
+			var toPay = order.Payments.OfType<PaymentItem>().Where(p => p.Status != PaymentStatus.Processed)
+				.Select(p => (Processor: ProcessorOf(p.Type), Item: p)).Where(p => p.Processor != null).ToList();
+			foreach (var (processor, item) in toPay)
 			{
-				var processor = ProcessorOf(item.Type);
 				try
 				{
-					if (processor == null) { }
-					else if (!silently)
+					if (!silently)
 						processor.Pay(item.Sum, order, item, item.TransactionId, PointOfSale, Cashier, this, this, ViewManager, this);
 					else if (processor.CanPaySilently(item.Sum, order.Id, item.Type.Id, this))
 						processor.PaySilently(item.Sum, order, item, item.TransactionId, PointOfSale, Cashier, this, this);
@@ -189,7 +189,7 @@ namespace Resto.Front.Api.Terminal
 				}
 				catch (PaymentActionFailedException e)
 				{
-					foreach (var (p, taken) in paid.Where(x => x.Item1 != null))
+					foreach (var (p, taken) in paid)
 					{
 						if (silently)
 							p.EmergencyCancelPaymentSilently(taken.Sum, order.Id, taken.Type.Id, taken.TransactionId, PointOfSale, Cashier, this, this);

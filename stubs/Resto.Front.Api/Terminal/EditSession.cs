@@ -114,17 +114,12 @@ namespace Resto.Front.Api.Terminal
 		public void ChangeOrderCookingItemAmount(decimal amount, IOrderItemStub item, IOrderStub order)
 			=> Items(order, items =>
 			{
-				if (item is ProductItem productItem) productItem.Amount = amount;
-				if (item is CompoundItem compound) compound.Amount = amount;
+				((CookingItem)item).Amount = amount;
 				return items;
 			});
 
 		public void ChangeOrderItemComment(string comment, IOrderStub order, IOrderItemStub item)
-			=> Change(order, o =>
-			{
-				if (item is ProductItem productItem) productItem.Comment = comment;
-				if (item is CompoundItem compound) compound.Comment = comment;
-			}, OrderChange.Data);
+			=> Change(order, o => ((CookingItem)item).Comment = comment, OrderChange.Data);
 
 		private IPaymentItemStub AddPayment(IOrderStub order, PaymentItem item)
 		{
@@ -190,7 +185,9 @@ namespace Resto.Front.Api.Terminal
 			{
 				if (o.ExternalData.ContainsKey(key))
 					throw new InvalidOperationException($"External data with key '{key}' already exists.");
-				o.ExternalData = new Dictionary<string, string>(o.ExternalData.ToDictionary(p => p.Key, p => p.Value)) { [key] = value };
+				var data = o.ExternalData.ToDictionary(p => p.Key, p => p.Value);
+				data[key] = value;
+				o.ExternalData = data;
 			}, OrderChange.ExternalData);
 
 		public void DeleteOrderExternalData(string key, IOrderStub order)

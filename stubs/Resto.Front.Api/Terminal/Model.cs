@@ -135,17 +135,23 @@ namespace Resto.Front.Api.Terminal
 		public decimal ResultSum => Amount * Price;
 	}
 
-	public class ProductItem : IOrderProductItem
+	/// <summary>What product and compound items share: a cooked product with its amount and comment.</summary>
+	public abstract class CookingItem : IOrderRootItem
 	{
 		public Guid Id { get; } = Guid.NewGuid();
 		public IProduct Product { get; set; }
 		public IProductSize Size { get; set; }
-		public decimal Amount { get; set; }
+		public string Guest { get; set; }
+		public string Comment { get; set; }
+		public bool Deleted { get; set; }
+		public abstract decimal Amount { get; set; }
+	}
+
+	public class ProductItem : CookingItem, IOrderProductItem
+	{
+		public override decimal Amount { get; set; }
 		public decimal Price { get; set; }
 		public decimal ResultSum => Amount * Price;
-		public string Comment { get; set; }
-		public string Guest { get; set; }
-		public bool Deleted { get; set; }
 		public List<ModifierItem> Modifiers { get; set; } = new List<ModifierItem>();
 		public IReadOnlyList<IOrderModifierItem> AssignedModifiers => Modifiers;
 	}
@@ -159,15 +165,9 @@ namespace Resto.Front.Api.Terminal
 		public IReadOnlyList<IOrderModifierItem> Modifiers { get; set; } = new List<IOrderModifierItem>();
 	}
 
-	public class CompoundItem : IOrderCompoundItem
+	public class CompoundItem : CookingItem, IOrderCompoundItem
 	{
-		public Guid Id { get; } = Guid.NewGuid();
-		public IProduct Product { get; set; }
-		public IProductSize Size { get; set; }
-		public string Guest { get; set; }
-		public string Comment { get; set; }
-		public bool Deleted { get; set; }
-		public decimal Amount
+		public override decimal Amount
 		{
 			get => PrimaryComponent?.Amount ?? 0;
 			set { if (PrimaryComponent != null) PrimaryComponent.Amount = value; }
