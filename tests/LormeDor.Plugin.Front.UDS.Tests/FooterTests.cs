@@ -23,8 +23,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 
 		private string CloseWithCash(Order order)
 		{
-			T.AddPayment(order, T.FindPaymentType("Наличные"), order.ResultSum);
-			Assert.True(T.CloseOrder(order));
+			PayRestAndClose(order);
 			return LastCheque();
 		}
 

@@ -38,12 +38,6 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			return order;
 		}
 
-		private void PayRestAndClose(Order order)
-		{
-			T.AddPayment(order, T.FindPaymentType("Наличные"), order.ResultSum - order.Payments.Sum(p => p.Sum));
-			Assert.True(T.CloseOrder(order));
-		}
-
 		/// <summary>Closes a UDS guest's order and waits until it is sent and its guest caches are cleared.</summary>
 		private ulong CloseAndSend(Order order)
 		{

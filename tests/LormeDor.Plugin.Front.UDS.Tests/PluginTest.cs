@@ -45,6 +45,13 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			Assert.True(condition(), "The condition was not met in time.");
 		}
 
+		/// <summary>Pays what is left of the order in cash and closes it.</summary>
+		protected void PayRestAndClose(Order order)
+		{
+			T.AddPayment(order, T.FindPaymentType("Наличные"), order.ResultSum - order.Payments.Sum(p => p.Sum));
+			Assert.True(T.CloseOrder(order));
+		}
+
 		/// <summary>The UDS payment from the payment screen, the lookup dialog answered with the given line.</summary>
 		protected IPaymentItem PayByUds(Order order, string answer)
 		{

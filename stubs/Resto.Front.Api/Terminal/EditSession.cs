@@ -147,7 +147,7 @@ namespace Resto.Front.Api.Terminal
 		public void ChangePaymentItemSum(decimal sum, decimal sumWithoutRounding, decimal maxSum, IPaymentItemStub paymentItem, IOrderStub order)
 			=> Change(order, o =>
 			{
-				var item = o.Payments.OfType<PaymentItem>().FirstOrDefault(p => p == paymentItem || p.Id == (paymentItem as IPaymentItem)?.Id)
+				var item = o.Payments.OfType<PaymentItem>().FirstOrDefault(p => p.Id == (paymentItem as IPaymentItem)?.Id)
 					?? throw new InvalidOperationException("Payment item not found in the order.");
 				if (item.Status == PaymentStatus.Processed && !item.IsProcessedExternally)
 					throw new InvalidOperationException("Cannot change the sum of a processed payment.");
