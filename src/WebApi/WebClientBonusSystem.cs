@@ -149,10 +149,10 @@ namespace LormeDor.Plugin.Front.UDS.WebApi
         }
 
         /// <summary>
-        /// async void: exceptions thrown here, including the web error, cannot be caught by the
-        /// caller and the caller does not wait for the external data to be stored.
+        /// The web error reaches the caller; the caller does not wait for the external data to be
+        /// stored.
         /// </summary>
-        private async void SendClosedOrderData(IOrder order, TransactionRequest transaction, string errorMessage)
+        private void SendClosedOrderData(IOrder order, TransactionRequest transaction, string errorMessage)
         {
             // Each order is reported at most once per cache lifetime; a repeat call for the same
             // order sends nothing.
@@ -176,8 +176,9 @@ namespace LormeDor.Plugin.Front.UDS.WebApi
             // be retried later.
             SentDataOrdersCache.Current.Add(order.Id);
 
-            // The transaction id is stored on the order so that a later refund can reference it.
-            await UdsExternalDataHelper.ExternalDataTryAdd(order, SentTransactionsCache.SentTransactionsKey,
+            // The transaction id is stored on the order in the background so that a later refund
+            // can reference it.
+            _ = UdsExternalDataHelper.ExternalDataTryAdd(order, SentTransactionsCache.SentTransactionsKey,
                 new SentTransactionData
                 {
                     TransactionId = transactionResponse.TransactionId,

@@ -139,6 +139,22 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 		}
 
 		[Fact]
+		public void UdsPayment_WhosePurchaseUdsRefuses_LeavesTheOrderOpenAndUnsent()
+		{
+			var order = NewOrder(("Борщ", 2));
+			PayByUds(order, "phone 89031112233");
+			var cheques = T.Cheques.Count;
+			var shown = Host.Shown.Count;
+
+			PayRestAndClose(order, false);
+			Assert.Equal(OrderStatus.New, order.Status);
+			Assert.Equal(cheques, T.Cheques.Count);
+			Assert.Contains(Host.Shown.Skip(shown), s => s.StartsWith("[Ошибка] Unable to send closed with bonus regular order data") && s.Contains("Not enough points: 100 available, 500 requested"));
+			Assert.False(SentDataOrdersCache.Current.Contains(order.Id));
+			Assert.Null(Stored<SentTransactionData>(order, SentTransactionsCache.SentTransactionsKey));
+		}
+
+		[Fact]
 		public void UdsPayment_IsRefused_ForZeroSum_ASecondOne_AndFromTheEditScreen()
 		{
 			var empty = T.OpenOrder();

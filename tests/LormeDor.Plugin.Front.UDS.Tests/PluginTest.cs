@@ -45,11 +45,11 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			Assert.True(condition(), "The condition was not met in time.");
 		}
 
-		/// <summary>Pays what is left of the order in cash and closes it.</summary>
-		protected void PayRestAndClose(Order order)
+		/// <summary>Pays what is left of the order in cash and closes it, or finds it refused.</summary>
+		protected void PayRestAndClose(Order order, bool closes = true)
 		{
 			T.AddPayment(order, T.FindPaymentType("Наличные"), order.ResultSum - order.Payments.Sum(p => p.Sum));
-			Assert.True(T.CloseOrder(order));
+			Assert.Equal(closes, T.CloseOrder(order));
 		}
 
 		/// <summary>The UDS payment from the payment screen, the lookup dialog answered with the given line.</summary>
