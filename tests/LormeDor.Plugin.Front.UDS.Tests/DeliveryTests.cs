@@ -42,7 +42,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			Assert.Equal("Борщ 2x250; Сыр весовой 0.5x1200; Маргарита 30 см 1x550", Items(pickup));
 			Assert.Equal(30m, pickup.Discounts.Single().Sum);
 			Assert.Equal(1620m, pickup.ResultSum);
-			Assert.Single(pickup.Payments, p => p.Type.Name == "Оплата на сайте" && p.IsProcessedExternally);
+			Assert.Single(pickup.Payments, p => p.Type.Name == "Оплата на сайте" && p.IsProcessedExternally && p.Sum == 1650m);
 			Assert.Equal("Самовывоз\nБез лука", pickup.Comment);
 			Assert.Equal("+79161234567", pickup.Client.Phones.Single());
 
@@ -50,7 +50,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			Assert.Equal("Пицца половинки 1x600; Морс 0.5x200; Доставка (delivery) 1x150 Стандартная доставка", Items(courier));
 			Assert.Equal("Петр Сидоров", courier.Client.Name);
 			Assert.Equal(800m, courier.ResultSum);
-			Assert.Single(courier.Payments, p => p.Type.Name == "CloudPayments" && p.Sum == 0m);
+			Assert.Single(courier.Payments, p => p.Type.Name == "CloudPayments" && p.Sum == 700m);
 			Assert.Single(courier.Payments, p => p.Type.Name == "UDS" && p.IsPreliminary && p.Sum == 100m);
 			Assert.Equal("PROCESSED", UdsState(9001));
 			Assert.Contains("9002", File.ReadAllText(Path.Combine(Host.DataFolder, "CreatedDeliveryCache.json")));
@@ -59,7 +59,6 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			Assert.Single(FromUds(), o => o.Phone == "+79161234567");
 			Assert.Single(FromUds(), o => o.Phone == "+79161112233");
 
-			T.AddPayment(courier, T.FindPaymentType("Наличные"), 700);
 			Assert.True(T.CloseOrder(courier));
 			WaitUntil(() => UdsState(9002) == "COMPLETED");
 			WaitUntil(() => courier.ExternalDataContains(SentTransactionsCache.SentTransactionsKey));

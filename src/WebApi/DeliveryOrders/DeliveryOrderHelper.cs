@@ -308,12 +308,11 @@ namespace LormeDor.Plugin.Front.UDS.WebApi.DeliveryOrders
                 IPaymentType paymentType = null;
                 IPaymentItemStub paymentItem = null;
                 // This is null whenever the order has no delivery fee, because adding a null
-                // nullable value to the purchase total yields null. Only its null-ness is used
-                // below.
+                // nullable value to the purchase total yields null.
                 var deliverySum = udsOrder.Order.Purchase.Total + udsOrder.Order.Delivery?.DeliveryCase?.Value;
-                // The external payment amount is the delivery fee when one is present, otherwise
-                // 0. The purchase total is not part of this amount.
-                var payItemSum = deliverySum == null ? 0 : udsOrder.Order.Delivery.DeliveryCase.Value;
+                // The external payment amount is the order's own sum: the purchase total, with the
+                // delivery fee where there is one.
+                var payItemSum = deliverySum ?? udsOrder.Order.Purchase.Total;
                 //если оплата картой онлайн, то отображаем в варе как оплаченный заказ, т.к управление транзакциями в UDS
                 if (udsOrder.Order.OnlinePayment != null && udsOrder.Order.OnlinePayment.Completed)
                 {
@@ -406,9 +405,9 @@ namespace LormeDor.Plugin.Front.UDS.WebApi.DeliveryOrders
                     var uds = udsOrder.Order.Purchase.MaxPoints;
                     var discount = udsOrder.Order.Purchase.DiscountAmount;
                     // When bonus points are spent, the external payment is reduced by the discount
-                    // and the points. For example, with a fee of 100, a discount of 20 and 30
-                    // points, the result is 50. With no fee the result goes negative, as in 0 − 20
-                    // − 30 = −50.
+                    // and the points, so that it and the bonus payment cover the order. For example,
+                    // with a total of 500, a fee of 100, a discount of 20 and 30 points, the result
+                    // is 550.
                     var sumUds = payItemSum - discount - uds;
 
                     // A payment item exists only when an online payment was completed. Otherwise
