@@ -104,7 +104,7 @@ namespace FrontHost
 							Console.WriteLine(terminal.Describe(current));
 							break;
 						case "show": Console.WriteLine(terminal.Describe(Current(current))); break;
-						case "edit": terminal.ShowEditScreen(Current(current)); break;
+						case "edit": terminal.ShowEditScreen(); break;
 						case "payscreen": terminal.ShowPaymentScreen(Current(current)); Console.WriteLine(terminal.Describe(current)); break;
 						case "menu": terminal.PressPluginMenuButton(rest); break;
 						case "button": terminal.PressOrderEditButton(rest, Current(current)); break;

@@ -62,7 +62,6 @@ namespace Resto.Front.Api.Data.Organization
 	public interface ITerminal
 	{
 		Guid Id { get; }
-		string Name { get; }
 	}
 
 	public interface IHostTerminalSettings
@@ -97,13 +96,10 @@ namespace Resto.Front.Api.Data.Assortment
 
 	public interface IProductScale
 	{
-		Guid Id { get; }
-		string Name { get; }
 	}
 
 	public interface IProductSize
 	{
-		Guid Id { get; }
 		string Name { get; }
 		int MenuIndex { get; }
 	}
@@ -111,7 +107,6 @@ namespace Resto.Front.Api.Data.Assortment
 	/// <summary>The template of a compound (pizza-like) product.</summary>
 	public interface ICompoundItemTemplate
 	{
-		Guid Id { get; }
 	}
 }
 
@@ -121,7 +116,6 @@ namespace Resto.Front.Api.Data.Payments
 	{
 		Cash,
 		Card,
-		Credit,
 		External
 	}
 
@@ -156,13 +150,10 @@ namespace Resto.Front.Api.Data.Orders
 
 	public interface IPointOfSale
 	{
-		Guid Id { get; }
-		string Name { get; }
 	}
 
 	public interface IOrderType
 	{
-		Guid Id { get; }
 		string Name { get; }
 		OrderServiceTypes OrderServiceType { get; }
 		bool IsActive { get; }
@@ -202,7 +193,6 @@ namespace Resto.Front.Api.Data.Orders
 	public interface IOrderModifierItem
 	{
 		IProduct Product { get; }
-		decimal Amount { get; }
 		decimal ResultSum { get; }
 	}
 
@@ -214,11 +204,7 @@ namespace Resto.Front.Api.Data.Orders
 	public interface IOrderProductItem : IOrderRootItem, IOrderProductItemStub
 	{
 		IProduct Product { get; }
-		IProductSize Size { get; }
-		decimal Amount { get; }
-		decimal Price { get; }
 		decimal ResultSum { get; }
-		string Comment { get; }
 		IReadOnlyList<IOrderModifierItem> AssignedModifiers { get; }
 	}
 
@@ -231,7 +217,6 @@ namespace Resto.Front.Api.Data.Orders
 
 	public interface IOrderCompoundItem : IOrderRootItem, IOrderCompoundItemStub
 	{
-		decimal Amount { get; }
 		IOrderCompoundItemComponent PrimaryComponent { get; }
 		IOrderCompoundItemComponent SecondaryComponent { get; }
 		IReadOnlyList<IOrderModifierItem> CommonModifiers { get; }
@@ -260,9 +245,7 @@ namespace Resto.Front.Api.Data.Orders
 		Guid DeliveryId { get; }
 		string Phone { get; }
 		string OriginName { get; }
-		string Comment { get; }
 		DeliveryStatus DeliveryStatus { get; }
-		IClient Client { get; }
 	}
 }
 
@@ -270,31 +253,22 @@ namespace Resto.Front.Api.Data.Brd
 {
 	public enum DeliveryStatus
 	{
-		Unconfirmed,
 		New,
-		OnWay,
-		Delivered,
-		Closed,
-		Cancelled
+		Closed
 	}
 
 	public interface IClient : IClientStub
 	{
-		Guid Id { get; }
-		string Name { get; }
-		IReadOnlyList<string> Phones { get; }
 	}
 
 	public interface IStreet
 	{
 		Guid Id { get; }
-		string Name { get; }
 	}
 
 	public interface IRegion
 	{
 		Guid Id { get; }
-		string Name { get; }
 	}
 
 	public interface IFrontDeliverySettings
@@ -344,7 +318,6 @@ namespace Resto.Front.Api.Data.Screens
 
 	public interface IOrderEditScreen : IScreen
 	{
-		IOrder Order { get; }
 	}
 
 	public interface IOrderPayScreen : IOrderEditScreen

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace LormeDor.Plugin.Front.UDS.Tests
 {
-	/// <summary>Job 17: UDS delivery orders created in the terminal, confirmed, and completed on close.</summary>
+	/// <summary>UDS delivery orders created in the terminal, confirmed, and completed on close.</summary>
 	public class DeliveryTests : PluginTest
 	{
 		private const string GetDeliveries = "UDS: Получить доставки";
@@ -35,7 +35,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 				: $"{((CompoundItem)i).Product.Name} {((CompoundItem)i).Amount:0.###}x{((CompoundItem)i).PrimaryComponent.Price:0.##}"));
 
 		[Fact]
-		public void Job17_DeliveryOrders_AreCreatedOnce_Confirmed_AndCompletedOnClose()
+		public void DeliveryOrders_AreCreatedOnce_Confirmed_AndCompletedOnClose()
 		{
 			var created = Created();
 			var pickup = created.Single(o => o.OrderType.OrderServiceType == OrderServiceTypes.DeliveryPickup);

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace LormeDor.Plugin.Front.UDS.Tests
 {
-	/// <summary>Jobs 14 and 15: the bill footer of a UDS guest and the voucher on the cash cheque.</summary>
+	/// <summary>The bill footer of a UDS guest and the voucher on the cash cheque.</summary>
 	public class FooterTests : PluginTest
 	{
 		public FooterTests(PluginFixture host) : base(host) { }
@@ -28,7 +28,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 		}
 
 		[Fact]
-		public void Job14_BillOfAUdsGuest_HasTheFooterWithTheGuestsFigures()
+		public void BillOfAUdsGuest_HasTheFooterWithTheGuestsFigures()
 		{
 			var order = NewOrder(("Борщ", 2));
 			PayByUds(order, "code 123456");
@@ -48,7 +48,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 		}
 
 		[Fact]
-		public void Job15_CashChequeOfACommonOrderWithoutGuest_HasTheVoucher()
+		public void CashChequeOfACommonOrderWithoutGuest_HasTheVoucher()
 		{
 			var cheque = CloseWithCash(NewOrder(("Борщ", 2)));
 			Assert.Contains("и получите 25.0 баллов", cheque);

@@ -17,7 +17,7 @@ using SumCache = System.ValueTuple<string, Resto.Front.Api.Data.View.PhoneInputD
 
 namespace LormeDor.Plugin.Front.UDS.Tests
 {
-	/// <summary>Jobs 7–13, 16, 19 and 20: the guest, the UDS discount and payment, closed orders, refunds.</summary>
+	/// <summary>The guest, the UDS discount and payment, closed orders, refunds.</summary>
 	public class LoyaltyTests : PluginTest
 	{
 		private const string Maria = "+79161234567";
@@ -47,7 +47,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 		}
 
 		[Fact]
-		public void Job7_LookupByPhone_StoresSumsGuestAndOrderData()
+		public void LookupByPhone_StoresSumsGuestAndOrderData()
 		{
 			var order = NewOrder(("Борщ", 2));
 			PayByUds(order, "phone 89161234567");
@@ -109,7 +109,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 		}
 
 		[Fact]
-		public void Job8_UdsDiscount_IsOnTheNewOrder_AndReplacedNotDoubled()
+		public void UdsDiscount_IsOnTheNewOrder_AndReplacedNotDoubled()
 		{
 			var order = NewOrder(("Борщ", 2));
 			PayByUds(order, "phone 89031112233");
@@ -123,7 +123,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 		}
 
 		[Fact]
-		public void Job9And12_UdsPayment_WritesOffPoints_AndThePurchaseIsSentOnceOnClose()
+		public void UdsPayment_WritesOffPoints_AndThePurchaseIsSentOnceOnClose()
 		{
 			var before = Guest(Maria).Points;
 			var order = OrderWithPoints(100, ("Борщ", 2), ("Пакет", 1));
@@ -167,7 +167,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			Assert.Contains("[Ошибка] Данный тип оплаты уже добавлен. Удалите его.", Host.Shown);
 
 			var fromEdit = NewOrder(("Борщ", 1));
-			T.ShowEditScreen(fromEdit);
+			T.ShowEditScreen();
 			Assert.Null(T.AddPayment(fromEdit, T.FindPaymentType("UDS"), 0));
 			Assert.Contains("[Ошибка] Нельзя добавлять предоплаты в UDS для обычных заказов/банкетов!", Host.Shown);
 			Assert.Empty(fromEdit.Payments);
@@ -182,7 +182,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 		}
 
 		[Fact]
-		public void Job10And11_ChangedTotal_IsRecalculatedOnThePaymentScreenAndBeforeTheBill()
+		public void ChangedTotal_IsRecalculatedOnThePaymentScreenAndBeforeTheBill()
 		{
 			var order = NewOrder(("Борщ", 2));
 			PayByUds(order, "phone 89161234567");
@@ -201,7 +201,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 		}
 
 		[Fact]
-		public void Job11_BeforeBill_OpensTheLookupByItselfWhenSetOn_AndACancelledBillIsLogged()
+		public void BeforeBill_OpensTheLookupByItselfWhenSetOn_AndACancelledBillIsLogged()
 		{
 			const string prompt = "[UDS] Введите номер телефон клиента";
 			var plain = NewOrder(("Борщ", 1));
@@ -225,7 +225,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 		}
 
 		[Fact]
-		public void Job12_ClosedCourierOrderWithoutGuest_IsSentByItsPhone()
+		public void ClosedCourierOrderWithoutGuest_IsSentByItsPhone()
 		{
 			var order = T.OpenOrder(OrderServiceTypes.DeliveryByCourier, "+79160000040");
 			T.AddItem(order, T.FindProduct("Борщ"), 2);
@@ -235,7 +235,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 		}
 
 		[Fact]
-		public void Job13_StornoOfASentOrder_RefundsItOnce()
+		public void StornoOfASentOrder_RefundsItOnce()
 		{
 			var before = Guest(Maria).Points;
 			var order = OrderWithPoints(100, ("Борщ", 2));
@@ -249,7 +249,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 		}
 
 		[Fact]
-		public void Job13_DeletingASentOrderRefundsIt_AndARefusedRefundAsksForAManualOne()
+		public void DeletingASentOrderRefundsIt_AndARefusedRefundAsksForAManualOne()
 		{
 			var before = Guest(Maria).Points;
 			var deleted = OrderWithPoints(100, ("Борщ", 2));
@@ -275,7 +275,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 		}
 
 		[Fact]
-		public void Job16_OrderEditButton_RemovesTheGuest_ButNotWhileTheBillIsPrinted()
+		public void OrderEditButton_RemovesTheGuest_ButNotWhileTheBillIsPrinted()
 		{
 			var order = NewOrder(("Борщ", 2));
 			PayByUds(order, "phone 89031112233");
@@ -293,7 +293,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 		}
 
 		[Fact]
-		public void Job16_PaymentScreenButton_IsForANewOrderWithAGuest_AndUnmarksIt()
+		public void PaymentScreenButton_IsForANewOrderWithAGuest_AndUnmarksIt()
 		{
 			bool Enabled() => T.PaymentScreenButtons.Single(b => b.Caption == "UDS отвязать гостя").IsEnabled;
 			var plain = NewOrder(("Борщ", 1));
@@ -313,7 +313,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 		}
 
 		[Fact]
-		public void Job19_CafeSessionClosing_ClearsCachesAndStopsReporting_OpeningResumesIt()
+		public void CafeSessionClosing_ClearsCachesAndStopsReporting_OpeningResumesIt()
 		{
 			var sent = T.OpenOrder(OrderServiceTypes.DeliveryByCourier, "+79160000051");
 			T.AddItem(sent, T.FindProduct("Борщ"), 1);
@@ -341,7 +341,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 		}
 
 		[Fact]
-		public void Job20_EmergencyCancelAndReturnWithoutOrder_ClearTheOrdersCaches()
+		public void EmergencyCancelAndReturnWithoutOrder_ClearTheOrdersCaches()
 		{
 			var processor = UDSPlugin.PaymentSystemUDS;
 			var cancelled = NewOrder(("Борщ", 1));

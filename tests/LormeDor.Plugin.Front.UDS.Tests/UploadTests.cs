@@ -8,7 +8,7 @@ using Xunit;
 
 namespace LormeDor.Plugin.Front.UDS.Tests
 {
-	/// <summary>Job 18: the terminal's groups and products mirrored onto the UDS goods catalogue.</summary>
+	/// <summary>The terminal's groups and products mirrored onto the UDS goods catalogue.</summary>
 	public class UploadTests : PluginTest
 	{
 		public UploadTests(PluginFixture host) : base(host) { }
@@ -21,7 +21,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 		private void FirstUpload() => WaitUntil(() => T.LogLines.ToArray().Any(l => l.EndsWith("[Nomenclature Sender] Done.")), 60);
 
 		[Fact]
-		public void Job18_MenuUpload_MirrorsTheGroups_AndALaterRunAppliesTheChanges()
+		public void MenuUpload_MirrorsTheGroups_AndALaterRunAppliesTheChanges()
 		{
 			FirstUpload();
 			var kitchen = Good("Кухня");

@@ -74,12 +74,12 @@ namespace Resto.Front.Api.Terminal
 			Changed(order, o => o.Items = o.Items.Concat(new[] { item }).ToList());
 		}
 
-		public void ShowEditScreen(Order order) => _screenChanged.OnNext(new Screen(order));
+		public void ShowEditScreen() => _screenChanged.OnNext(new Screen());
 
 		public void ShowPaymentScreen(Order order)
 		{
 			_navigatingToPaymentScreen.OnNext((order, PointOfSale, this, ViewManager, this));
-			_screenChanged.OnNext(new PayScreen(order));
+			_screenChanged.OnNext(new PayScreen());
 		}
 
 		private Button FindButton(List<Button> buttons, string caption)

@@ -21,6 +21,7 @@ namespace Resto.Front.Api.Terminal
 		internal List<Action> Changes { get; } = new List<Action>();
 		internal List<Order> CreatedOrders { get; } = new List<Order>();
 		internal List<Client> CreatedClients { get; } = new List<Client>();
+		internal HashSet<Order> ChangedOrders { get; } = new HashSet<Order>();
 
 		private class GuestStub : IOrderGuestItemStub
 		{

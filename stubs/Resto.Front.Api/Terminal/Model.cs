@@ -20,7 +20,6 @@ namespace Resto.Front.Api.Terminal
 	{
 		public Guid Id { get; set; }
 		public string Name { get; set; }
-		public string Pin { get; set; }
 	}
 
 	public class Credentials : ICredentials
@@ -122,7 +121,6 @@ namespace Resto.Front.Api.Terminal
 	{
 		public List<string> Phones { get; set; } = new List<string>();
 		public string CardNumber { get; set; }
-		IReadOnlyList<string> IClient.Phones => Phones;
 	}
 
 	// ---- orders ----
@@ -261,19 +259,15 @@ namespace Resto.Front.Api.Terminal
 		public string Comment { get; set; }
 		public DeliveryStatus DeliveryStatus { get; set; } = DeliveryStatus.New;
 		public Client Client { get; set; }
-		IClient IDeliveryOrder.Client => Client;
 		public AddressDto Address { get; set; }
 		public DateTime ExpectedDeliverTime { get; set; }
 	}
 
 	public class Screen : IOrderEditScreen
 	{
-		public Screen(IOrder order) { Order = order; }
-		public IOrder Order { get; }
 	}
 
 	public class PayScreen : Screen, IOrderPayScreen
 	{
-		public PayScreen(IOrder order) : base(order) { }
 	}
 }
