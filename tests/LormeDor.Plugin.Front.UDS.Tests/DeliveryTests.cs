@@ -42,7 +42,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			Assert.Equal("Борщ 2x250; Сыр весовой 0.5x1200; Маргарита 30 см 1x550", Items(pickup));
 			Assert.Equal(30m, pickup.Discounts.Single().Sum);
 			Assert.Equal(1620m, pickup.ResultSum);
-			Assert.Single(pickup.Payments, p => p.Type.Name == "Оплата на сайте" && p.IsProcessedExternally && p.Sum == 1650m);
+			Assert.Single(pickup.Payments, p => p.Type.Name == "Оплата на сайте" && p.IsProcessedExternally && p.Sum == 1620m);
 			Assert.Equal("Самовывоз\nБез лука", pickup.Comment);
 			Assert.Equal("+79161234567", pickup.Client.Phones.Single());
 
@@ -76,8 +76,8 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			Created();
 			Assert.Equal("NEW", UdsState(9003));
 			Assert.DoesNotContain(T.Orders.OfType<DeliveryOrder>(), o => o.Phone == "+79160000001");
+			WaitUntil(() => MessagesSince(0).Any(m => m.StartsWith("[UDS Plugin] Ошибка при создании доставочного заказа из UDS!")));
 			Assert.Equal("NEW", UdsState(9004));
-			Assert.Contains(T.Messages.ToArray(), m => m.StartsWith("[UDS Plugin] Ошибка при создании доставочного заказа из UDS!"));
 
 			var copy = (JObject)Host.Uds.State.DeliveryOrders.Single(o => (long)o["id"] == 9002).DeepClone();
 			copy["id"] = copy["order"]["id"] = 9102;

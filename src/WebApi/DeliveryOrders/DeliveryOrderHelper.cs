@@ -311,8 +311,8 @@ namespace LormeDor.Plugin.Front.UDS.WebApi.DeliveryOrders
                 // nullable value to the purchase total yields null.
                 var deliverySum = udsOrder.Order.Purchase.Total + udsOrder.Order.Delivery?.DeliveryCase?.Value;
                 // The external payment amount is the order's own sum: the purchase total, with the
-                // delivery fee where there is one.
-                var payItemSum = deliverySum ?? udsOrder.Order.Purchase.Total;
+                // delivery fee where there is one, less the UDS discount.
+                var payItemSum = (deliverySum ?? udsOrder.Order.Purchase.Total) - udsOrder.Order.Purchase.DiscountAmount;
                 //если оплата картой онлайн, то отображаем в варе как оплаченный заказ, т.к управление транзакциями в UDS
                 if (udsOrder.Order.OnlinePayment != null && udsOrder.Order.OnlinePayment.Completed)
                 {
@@ -403,12 +403,10 @@ namespace LormeDor.Plugin.Front.UDS.WebApi.DeliveryOrders
                     }
 
                     var uds = udsOrder.Order.Purchase.MaxPoints;
-                    var discount = udsOrder.Order.Purchase.DiscountAmount;
-                    // When bonus points are spent, the external payment is reduced by the discount
-                    // and the points, so that it and the bonus payment cover the order. For example,
-                    // with a total of 500, a fee of 100, a discount of 20 and 30 points, the result
-                    // is 550.
-                    var sumUds = payItemSum - discount - uds;
+                    // When bonus points are spent, the external payment is reduced by the points,
+                    // so that it and the bonus payment cover the order. For example, with a total
+                    // of 500, a fee of 100, a discount of 20 and 30 points, the result is 550.
+                    var sumUds = payItemSum - uds;
 
                     // A payment item exists only when an online payment was completed. Otherwise
                     // only the preliminary bonus payment is added.
