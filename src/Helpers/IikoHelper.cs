@@ -156,10 +156,8 @@ namespace LormeDor.Plugin.Front.UDS.Helpers
         {
             var paymentType = GetUdsPaymentType();
 
-            // Throws if the UDS payment type is not configured, because paymentType is null and is
-            // dereferenced. AddOrChangePaymentItem checks for this first;
-            // WasOrderClosedWithProperPaymentType does not.
-            return order.Payments.FirstOrDefault(x => x.Type.Id == paymentType.Id);
+            // Null when the UDS payment type is not configured, so no payment of the order matches.
+            return order.Payments.FirstOrDefault(x => x.Type.Id == paymentType?.Id);
         }
 
         public static IPaymentType GetUdsPaymentType()

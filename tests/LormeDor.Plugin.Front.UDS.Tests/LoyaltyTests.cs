@@ -235,6 +235,30 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 		}
 
 		[Fact]
+		public void ClosedGuestOrder_WithoutAPaymentTypeNamedUds_IsSentWithoutPoints()
+		{
+			var uds = T.FindPaymentType("UDS");
+			uds.Name = "Баллы";
+			var order = T.OpenOrder(OrderServiceTypes.DeliveryByCourier, "+79160000070");
+			try
+			{
+				using (Setting("CallUiByBillInReguralOrder", true))
+				{
+					T.AddItem(order, T.FindProduct("Борщ"), 2);
+					Host.Answers.Enqueue("phone 89161234567");
+					T.PrintBill(order);
+					PayRestAndClose(order);
+				}
+			}
+			finally
+			{
+				uds.Name = "UDS";
+			}
+			WaitUntil(() => Requests("POST /operations ").Any(r => r.Contains(order.Id.ToString())));
+			Assert.Contains("\"points\":0.0", Requests("POST /operations ").Single(r => r.Contains(order.Id.ToString())));
+		}
+
+		[Fact]
 		public void StornoOfASentOrder_RefundsItOnce()
 		{
 			var before = Guest(Maria).Points;
