@@ -36,9 +36,9 @@ namespace LormeDor.Plugin.Front.UDS.Processors
         /// </summary>
         private static bool _isOrderEditScreen;
 
-        public string PaymentSystemKey { get; } = PaymentSettings.Name;
+        public string PaymentSystemKey { get; } = PaymentSettings.Key;
 
-        public string PaymentSystemName { get; } = PaymentSettings.Key;
+        public string PaymentSystemName { get; } = PaymentSettings.Name;
 
         public bool CanPaySilently(decimal sum, Guid? orderId, Guid paymentTypeId, IPaymentDataContext context) => true;
 
@@ -138,7 +138,7 @@ namespace LormeDor.Plugin.Front.UDS.Processors
             catch (Exception e)
             {
                 ExceptionHandler.Handle(_source, e, $"Unable to collect data for '{order.Number}' order");
-                throw new PaymentActionFailedException($"Не удалось добавить тип оплаты '{PaymentSystemKey}'.");
+                throw new PaymentActionFailedException($"Не удалось добавить тип оплаты '{PaymentSystemName}'.");
             }
 
             ICredentials credentials = IikoHelper.GetCredentials();

@@ -29,7 +29,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			Assert.Contains("UDS: Получить доставки", terminal.PluginMenuButtons);
 			Assert.Contains("UDS отвязать гостя от заказа", terminal.OrderEditButtons);
 			Assert.Contains(terminal.PaymentScreenButtons, b => b.Caption == "UDS отвязать гостя");
-			Assert.Contains(terminal.PaymentProcessors, p => p is PaymentProcessor && p.PaymentSystemKey == "UDS");
+			Assert.Contains(terminal.PaymentProcessors, p => p is PaymentProcessor && p.PaymentSystemKey == "UDS API");
 
 			var settings = File.ReadAllText(_host.UdsDataPath);
 			File.Delete(_host.UdsDataPath);
