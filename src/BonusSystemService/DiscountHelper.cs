@@ -49,7 +49,7 @@ namespace LormeDor.Plugin.Front.UDS.BonusSystemService
                 // flexible UDS discounts.
                 if (TryGetUdsDiscountFromOrder(order, out IDiscountItem discountItem))
                 {
-                    DeleteUdsDiscount(order, discountItem, operationService);
+                    operationService.DeleteDiscount(discountItem, order, IikoHelper.GetCredentials());
                 }
 
                 // The order is re-read because the delete call changes it and operations need the

@@ -118,7 +118,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			Assert.Equal(450m, order.ResultSum);
 
 			DiscountHelper.AddOrReplaceUdsDiscountIfValid(order.Id, T);
-			WaitUntil(() => order.Discounts.Count == 1);
+			Assert.Single(order.Discounts);
 			Assert.Equal(450m, order.ResultSum);
 		}
 
