@@ -85,9 +85,9 @@ namespace LormeDor.Plugin.Front.UDS.Processors
                     {
                         return;
                     }
-                    if (order.ExternalDataTryGetByKey(SentTransactionsCache.SentTransactionsKey, out SentTransactionData sentTransaction) && !SentTransactionsCache.RefundTransactionsCache.Contains(order.Id))
+                    if (order.ExternalDataTryGetByKey(SentTransactionsCache.SentTransactionsKey, out SentTransactionData sentTransaction) && !SentTransactionsCache.RefundTransactionsCache.Contains(id))
                     {
-                        PluginLogger.Current.LogInfo(_source, $"Adding {order.Id} to RefundTransactionsCache...");
+                        PluginLogger.Current.LogInfo(_source, $"Adding {id} to RefundTransactionsCache...");
                         SentTransactionsCache.RefundTransactionsCache.Add(id);
                         PluginLogger.Current.LogInfo(_source, $"Refunding transaction for order '{order.Number}'...");
                         WebClientBonusSystem.Current.RefundTransaction(sentTransaction);

@@ -270,6 +270,12 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			Assert.Equal(order.Id, storno.StornedOrderId);
 			Assert.Single(Requests($"POST /operations/{transaction}/refund"));
 			Assert.Equal(before, Guest(Maria).Points);
+
+			var refunding = OrderWithPoints(100, ("Борщ", 2));
+			var refundingTransaction = CloseAndSend(refunding);
+			SentTransactionsCache.RefundTransactionsCache.Add(refunding.Id);
+			T.StornoOrder(refunding);
+			Assert.Empty(Requests($"POST /operations/{refundingTransaction}/refund"));
 		}
 
 		[Fact]
