@@ -94,7 +94,7 @@ namespace LormeDor.Plugin.Front.UDS.BonusSystemService
         {
             if (order.AppliedDiscounts.Count <= 0) return false;
             int appliedDiscountsLength = order.AppliedDiscounts.Count(x => x.DiscountSum > 0);
-            int roundItemDiscountLength = order.AppliedDiscounts.Count(x => string.Equals(x.Discount.DiscountType.Name, "Округление в пользу гостя", StringComparison.OrdinalIgnoreCase));
+            int roundItemDiscountLength = order.AppliedDiscounts.Count(x => x.DiscountSum > 0 && string.Equals(x.Discount.DiscountType.Name, "Округление в пользу гостя", StringComparison.OrdinalIgnoreCase));
             // Equal counts mean every positive discount is a rounding one, so the order counts as
             // having no real discounts.
             return appliedDiscountsLength != roundItemDiscountLength;

@@ -21,6 +21,13 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			lock (T.Cheques) return T.Cheques.Last();
 		}
 
+		/// <summary>The terminal's rounding in the guest's favour, here of nothing.</summary>
+		private Order WithZeroRounding(Order order)
+		{
+			T.AddFlexibleSumDiscount(0, T.GetDiscountTypes().Single(d => d.Name == "Округление в пользу гостя"), order, T.AuthenticateByPin("1111"));
+			return order;
+		}
+
 		private string CloseWithCash(Order order)
 		{
 			PayRestAndClose(order);
@@ -50,7 +57,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 		[Fact]
 		public void CashChequeOfACommonOrderWithoutGuest_HasTheVoucher()
 		{
-			var cheque = CloseWithCash(NewOrder(("Борщ", 2)));
+			var cheque = CloseWithCash(WithZeroRounding(NewOrder(("Борщ", 2))));
 			Assert.Contains("и получите 25.0 баллов", cheque);
 			Assert.Matches(@"Код: V\d{10}", cheque);
 			Assert.Matches(@"\[QR: uds://qr/V\d{10}\]", cheque);
@@ -70,7 +77,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 				Host.Uds.State.Company.BaseDiscountPolicy = "CHARGE_SCORES";
 			}
 
-			var discounted = NewOrder(("Борщ", 2));
+			var discounted = WithZeroRounding(NewOrder(("Борщ", 2)));
 			T.AddFlexibleSumDiscount(10, T.GetDiscountTypes().Single(d => d.Name == "Скидка менеджера"), discounted, T.AuthenticateByPin("1111"));
 			Assert.DoesNotContain("получите", CloseWithCash(discounted));
 
