@@ -31,7 +31,7 @@ namespace LormeDor.Plugin.Front.UDS.BonusSystemService
         #region [ Properties ]
 
         /// <summary>
-        /// Only creating the instance is locked; the list operations below are not synchronised.
+        /// Creating the instance is locked, and so is each list operation below.
         /// </summary>
         public static DeleteUdsDiscountOrdersCache Current
         {
@@ -60,16 +60,28 @@ namespace LormeDor.Plugin.Front.UDS.BonusSystemService
         /// </summary>
         public void Add(IOrder order)
         {
-            if (_orders.Contains(order.Id)) return;
-            _orders.Add(order.Id);
+            lock (_orders)
+            {
+                if (_orders.Contains(order.Id)) return;
+                _orders.Add(order.Id);
+            }
             OnOrderAdded(order.Id);
         }
 
-        public bool Contains(IOrder order) => _orders.Contains(order.Id);
+        public bool Contains(IOrder order)
+        {
+            lock (_orders) return _orders.Contains(order.Id);
+        }
 
-        public void Remove(IOrder order) => _orders.Remove(order.Id);
+        public void Remove(IOrder order)
+        {
+            lock (_orders) _orders.Remove(order.Id);
+        }
 
-        public void Clear() => _orders.Clear();
+        public void Clear()
+        {
+            lock (_orders) _orders.Clear();
+        }
 
         private void OnOrderAdded(Guid orderId) => OrderAdded?.Invoke(orderId);
         #endregion [ Methods ]
