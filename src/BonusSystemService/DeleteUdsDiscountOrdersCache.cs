@@ -1,12 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using Resto.Front.Api.Data.Orders;
 
 namespace LormeDor.Plugin.Front.UDS.BonusSystemService
 {
     /// <summary>
     /// Process-wide set of order ids waiting for UDS discount removal. Adding an id raises
-    /// OrderAdded, which starts the deletion.
+    /// OrderAdded in the background, which starts the deletion.
     /// </summary>
     public class DeleteUdsDiscountOrdersCache
     {
@@ -83,7 +84,7 @@ namespace LormeDor.Plugin.Front.UDS.BonusSystemService
             lock (_orders) _orders.Clear();
         }
 
-        private void OnOrderAdded(Guid orderId) => OrderAdded?.Invoke(orderId);
+        private void OnOrderAdded(Guid orderId) => Task.Run(() => OrderAdded?.Invoke(orderId));
         #endregion [ Methods ]
     }
 }
