@@ -17,7 +17,7 @@ namespace LormeDor.Plugin.Front.UDS.Helpers
         /// <summary>
         /// Order ids whose data was already deleted; a later delete for the same id returns at
         /// once. Static, so it is shared by every caller for the plugin's lifetime and never
-        /// cleared.
+        /// cleared; each use locks it.
         /// </summary>
         private static readonly List<Guid> _deletedExternalData = new List<Guid>();
 
@@ -70,14 +70,18 @@ namespace LormeDor.Plugin.Front.UDS.Helpers
         {
             try
             {
-                if (_deletedExternalData.Contains(orderId))
-                    return;
+                lock (_deletedExternalData)
+                {
+                    if (_deletedExternalData.Contains(orderId))
+                        return;
+                }
                 
                 await ExternalDataHelper.ExternalDataTryDelete(ExternalDataHelper.GetUpdatedOrder(order), IikoHelper.GetCredentials(), externalDataKey);
                 
                 // The id is recorded only after the component call returns, so a failed delete
                 // leaves it unrecorded.
-                _deletedExternalData.Add(orderId);
+                lock (_deletedExternalData)
+                    _deletedExternalData.Add(orderId);
 
                 await Task.Delay(2000);
             }
@@ -89,8 +93,11 @@ namespace LormeDor.Plugin.Front.UDS.Helpers
                     
                     // Removes the id so that the recursive call is not cut short by the check at
                     // the start.
-                    if (_deletedExternalData.Contains(orderId))
-                        _deletedExternalData.Remove(orderId);
+                    lock (_deletedExternalData)
+                    {
+                        if (_deletedExternalData.Contains(orderId))
+                            _deletedExternalData.Remove(orderId);
+                    }
                     
                     await ExternalDataTryDelete<T>(order, orderId, externalDataKey);
                 }
