@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Threading;
 using System.Threading.Tasks;
 using LormeDor.Plugin.Front.UDS.BonusSystemService.Models;
 using LormeDor.Plugin.Front.UDS.Exceptions;
@@ -181,9 +180,8 @@ namespace LormeDor.Plugin.Front.UDS.Helpers
             {
                 if (ex.Message.Contains("Versioned entity"))
                 {
-                    // Thread.Sleep blocks the calling thread here, unlike Task.Delay in the other
-                    // branches.
-                    Thread.Sleep(1000);
+                    // Waits without blocking the calling thread, as the other branches do.
+                    await Task.Delay(1000);
                     ExternalDataDelete<T>(order, operationService, externalDataKey);
                 }
                 else if (ex.Message.Contains("Cannot change external data of deleted order"))
