@@ -135,6 +135,10 @@ namespace LormeDor.Plugin.Front.UDS.Processors
                     ClientSearchMenu.ShowDialog(order, operationService, viewManager);
                 }
             }
+            catch (PaymentActionFailedException)
+            {
+                throw;
+            }
             catch (Exception e)
             {
                 ExceptionHandler.Handle(_source, e, $"Unable to collect data for '{order.Number}' order");
