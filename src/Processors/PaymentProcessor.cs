@@ -157,11 +157,12 @@ namespace LormeDor.Plugin.Front.UDS.Processors
                 {
                     // An order with a printed pre-check must already contain the UDS discount,
                     // because it cannot be added at this point. The order is unmarked so it is no
-                    // longer treated as a bonus order.
+                    // longer treated as a bonus order, and the zero-sum item is removed.
                     if (DiscountHelper.OrderMustContainsUdsDiscount(order.Id) && order.Status == OrderStatus.Bill && !DiscountHelper.TryGetUdsDiscountFromOrder(order, out _))
                     {
                         viewManager.ShowErrorPopup("Не удается добавить UDS скидку. Отмените пречек и выберите этот тип оплаты снова.");
                         BonusSystem.UnmarkOrderAsClientUsesBonusSystem(order);
+                        operationService.DeletePaymentItem(paymentItem, order.GetUpdatedOrder(), credentials);
                         return;
                     }
                     // An existing UDS discount is deleted and added again so that it matches the
