@@ -166,13 +166,15 @@ namespace LormeDor.Plugin.Front.UDS.Processors
                         return;
                     }
                     // An existing UDS discount is deleted and added again so that it matches the
-                    // current bonuses. This is not possible once a pre-check has been printed.
+                    // current bonuses. This is not possible once a pre-check has been printed, and
+                    // the zero-sum item is then removed.
                     if (DiscountHelper.TryGetUdsDiscountFromOrder(order, out IDiscountItem discountFromOrder))
                     {
                         order = order.GetUpdatedOrder();
                         if (order.Status == OrderStatus.Bill)
                         {
                             viewManager.ShowErrorPopup("Невозможно добавить платеж, так как по заказу напечатан пречек, перезайдите в заказ или отмените пречек!");
+                            operationService.DeletePaymentItem(paymentItem, order, credentials);
                             return;
                         }
                         operationService.DeleteDiscount(discountFromOrder, order, IikoHelper.GetCredentials());
