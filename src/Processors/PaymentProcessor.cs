@@ -216,7 +216,7 @@ namespace LormeDor.Plugin.Front.UDS.Processors
             catch (Exception e)
             {
                 ExceptionHandler.Handle(_source, e, $"Unable to pay '{order.Number}' order.");
-                string message = e is WebException webEx ? e.Message + "\n" + webEx.Message : "Оплата не прошла";
+                string message = e is WebException webEx ? e.Message + "\n" + webEx.InnerException?.Message : "Оплата не прошла";
                 viewManager.ShowErrorPopup(message);
                 throw new PaymentActionFailedException(message);
             }
