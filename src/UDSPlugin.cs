@@ -397,6 +397,8 @@ namespace LormeDor.Plugin.Front.UDS
 		{
 			// Null entries are skipped.
 			_subscriptions.ForEach(sub => sub?.Dispose());
+			AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
+			TaskScheduler.UnobservedTaskException -= TaskScheduler_UnobservedTaskException;
 		}
 
 		#endregion
