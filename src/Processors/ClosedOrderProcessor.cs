@@ -112,7 +112,7 @@ namespace LormeDor.Plugin.Front.UDS.Processors
                 // After a network failure the order is still marked as handled, so it is never
                 // retried automatically. The message asks for a manual refund in the bonus
                 // service.
-                Guid id = order.StornedOrderId == null ? order.Id : (Guid)order.StornedOrderId;
+                Guid id = isDeleted || order.StornedOrderId == null ? order.Id : (Guid)order.StornedOrderId;
                 _deletedOrders.Add(id);
                 ExceptionHandler.Handle(_source, ex, $"Не удалось осуществить возврат в UDS. Необходимо осуществить возврат в UDS Бизнес в ручную.");
             }
