@@ -84,6 +84,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			{
 				new Product { Id = Guid.NewGuid(), Name = "Квас", GroupId = bar, Price = 90, DescriptionForeign = "measurement: BARREL" },
 				new Product { Id = Guid.NewGuid(), Name = "Орехи", GroupId = bar, Price = 900, DescriptionForeign = "measurement: KILOGRAM minQuantity: 0.5 increment: 0.3" },
+				new Product { Id = Guid.NewGuid(), Name = "Крупа", GroupId = bar, Price = 300, DescriptionForeign = "measurement: KILOGRAM minQuantity: 0.5 increment: 0" },
 				new Product { Id = Guid.NewGuid(), Name = "Специи", GroupId = bar, Price = 5, DescriptionForeign = "measurement: KILOGRAM minQuantity: 0.1 increment: 0.1" },
 				new Product { Id = Guid.NewGuid(), Name = "Вода", GroupId = bar, Price = 0 },
 				new Product { Id = Guid.NewGuid(), Name = "Мини-маргарита", GroupId = mini.Id, Price = 200 }
@@ -104,6 +105,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			var reported = MessagesSince(messages);
 			Assert.Contains("[UDS Plugin] Unable to convert 'BARREL' in 'Квас'. Check foreign description of product in Iiko Office.", reported);
 			Assert.Contains("[UDS Plugin] MinQuantity must be multiply increment in 'Орехи'.", reported);
+			Assert.Contains("[UDS Plugin] MinQuantity must be multiply increment in 'Крупа'.", reported);
 			Assert.Contains("[UDS Plugin] Price of 'Специи' in description is lower than minimum price '10'.", reported);
 			Assert.Contains("[UDS Plugin] Не удалось добавить категорию. Допустимая глубина вложенности категорий на сайте - 2 уровня.", reported);
 			Assert.All(invalid.Select(p => p.Name).Concat(new[] { mini.Name }), name => Assert.Null(Good(name)));

@@ -175,12 +175,11 @@ namespace LormeDor.Plugin.Front.UDS.NomenclatureSendingService.Helpers
 
         /// <summary>
         /// The minimum quantity must be a whole number of increments, e.g. 0.5 with step 0.1 passes
-        /// and 0.5 with step 0.2 throws; a zero increment throws from the modulo. Prices below 10
-        /// are refused.
+        /// and 0.5 with step 0.2 throws, as does a zero increment. Prices below 10 are refused.
         /// </summary>
         private static void CheckIfFractionalProductParamsValid(IikoProduct product, decimal minQuantity, decimal increment, decimal price)
         {
-            if ((minQuantity % increment) > 0)
+            if (increment == 0 || (minQuantity % increment) > 0)
             {
                 throw new UserDefinedException($"MinQuantity must be multiply increment in '{product.Name}'.");
             }
