@@ -49,6 +49,8 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			var requests = Host.Uds.RequestLog().Length;
 			bar.Name = "Напитки";
 			T.FindProduct("Морс").Price = 110;
+			var largePizza = new ProductSize { Id = Guid.NewGuid(), Name = "35 см", MenuIndex = 2, Price = 650 };
+			((Product)T.FindProduct("Маргарита")).Scale.Sizes.Add(largePizza);
 			tea.Scale = new ProductScale { Id = Guid.NewGuid(), Name = "Объём", Sizes = { new ProductSize { Id = Guid.NewGuid(), Name = "0.3 л", Price = 80 }, new ProductSize { Id = Guid.NewGuid(), Name = "0.5 л", MenuIndex = 1, Price = 120 } } };
 			T.Data.Products.Remove(lemonade);
 			try
@@ -59,6 +61,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			{
 				bar.Name = "Бар";
 				T.FindProduct("Морс").Price = 100;
+				((Product)T.FindProduct("Маргарита")).Scale.Sizes.Remove(largePizza);
 				tea.Scale = null;
 				T.Data.Products.Add(lemonade);
 			}
@@ -69,8 +72,9 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			Assert.Equal("VARYING_ITEM", (string)Good("Чай").Data["type"]);
 			Assert.Null(Good("Лимонад"));
 			Assert.Equal(pizzaId, Good("Маргарита").Id);
+			Assert.Equal(new[] { "25 см:450", "30 см:550", "35 см:650" }, Good("Маргарита").Data["variants"].Select(v => $"{v["name"]}:{(decimal)v["price"]}"));
 			var changes = Host.Uds.RequestLog().Skip(requests).Where(r => r.StartsWith("PUT /goods") || r.StartsWith("DELETE")).Select(r => r.Substring(0, r.IndexOf(' ', r.IndexOf(' ') + 1)));
-			Assert.Equal(new[] { $"DELETE /goods/{teaId}", $"DELETE /goods/{lemonadeId}", $"PUT /goods/{barId}", $"PUT /goods/{morsId}" }, changes.OrderBy(c => c));
+			Assert.Equal(new[] { $"DELETE /goods/{teaId}", $"DELETE /goods/{lemonadeId}", $"PUT /goods/{barId}", $"PUT /goods/{pizzaId}", $"PUT /goods/{morsId}" }.OrderBy(c => c), changes.OrderBy(c => c));
 		}
 
 		[Fact]

@@ -48,8 +48,8 @@ namespace LormeDor.Plugin.Front.UDS.NomenclatureSendingService.Helpers
         public static bool IsVariantProductValuesNeedToUpdate(VariantProduct existingProduct, VariantProduct newProduct)
         {
             bool variantsDataChanged = false;
-            // Only existing variants are walked: a variant present only in the new product does
-            // not by itself mark the product as changed.
+            // Existing variants are walked; a variant present only in the new product changes the
+            // count, which marks the product as changed below.
             foreach (var existingVariant in existingProduct.Data.Variants)
             {
                 // Variants are matched by name, so renaming a size shows up as a changed variant.
@@ -72,6 +72,7 @@ namespace LormeDor.Plugin.Front.UDS.NomenclatureSendingService.Helpers
             }
             bool variantProductDataChanged =
                 variantsDataChanged ||
+                existingProduct.Data.Variants.Count != newProduct.Data.Variants.Count ||
                 existingProduct.Data.Description != newProduct.Data.Description ||
                 existingProduct.SiteParentId != newProduct.SiteParentId ||
                 existingProduct.Name != newProduct.Name;
