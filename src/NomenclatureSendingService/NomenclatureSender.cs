@@ -61,7 +61,7 @@ namespace LormeDor.Plugin.Front.UDS.NomenclatureSendingService
                     _logger.LogInfo(_source, "Processing iiko groups and its descendants for adding...");
                     // Groups are added in the order the helper returns them; a child added before
                     // its parent gets no parent id, because the parent lookup only sees categories
-                    // already in the snapshot.
+                    // already in the snapshot, until a later pass updates it.
                     foreach (var groupToAdd in _iikoGroupsToAdd)
                     {
                         ProcessGroupAdding(groupToAdd, _siteEntities);
@@ -165,10 +165,12 @@ namespace LormeDor.Plugin.Front.UDS.NomenclatureSendingService
                 throw new Exception("In this list shouldn't be null site category...");
             }
 
-            // Only the name is compared; a change of parent is not sent for an existing category.
-            if (existingSiteCategory.Name != groupToUpdate.Name)
+            // The name and the parent are compared, so a renamed or moved group is sent again.
+            var parentSiteCategoryId = siteEntities.Categories.Find(x => x.IikoId == groupToUpdate.ParentId)?.OnSiteId;
+            if (existingSiteCategory.Name != groupToUpdate.Name || existingSiteCategory.SiteParentId != parentSiteCategoryId)
             {
                 existingSiteCategory.Name = groupToUpdate.Name;
+                existingSiteCategory.SiteParentId = parentSiteCategoryId;
 
                 _logger.LogInfo(_source, $"Updating category name '{existingSiteCategory.Name}' - '{existingSiteCategory.IikoId}' on site...");
                 _client.UpdateCategory(existingSiteCategory);

@@ -46,8 +46,10 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			var tea = (Product)T.FindProduct("Чай");
 			var lemonade = (Product)T.FindProduct("Лимонад");
 			var (barId, teaId, pizzaId, morsId, lemonadeId) = (Good("Бар").Id, Good("Чай").Id, Good("Маргарита").Id, Good("Морс").Id, Good("Лимонад").Id);
+			var pizzasId = Good("Пицца").Id;
 			var requests = Host.Uds.RequestLog().Length;
 			bar.Name = "Напитки";
+			Group("Пицца").ParentId = bar.Id;
 			T.FindProduct("Морс").Price = 110;
 			var largePizza = new ProductSize { Id = Guid.NewGuid(), Name = "35 см", MenuIndex = 2, Price = 650 };
 			((Product)T.FindProduct("Маргарита")).Scale.Sizes.Add(largePizza);
@@ -60,6 +62,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			finally
 			{
 				bar.Name = "Бар";
+				Group("Пицца").ParentId = Group("Кухня").Id;
 				T.FindProduct("Морс").Price = 100;
 				((Product)T.FindProduct("Маргарита")).Scale.Sizes.Remove(largePizza);
 				tea.Scale = null;
@@ -67,6 +70,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			}
 
 			Assert.Equal(barId, Good("Напитки").Id);
+			Assert.Equal(barId, Good("Пицца").NodeId);
 			Assert.Equal((morsId, 110m), (Good("Морс").Id, (decimal)Good("Морс").Data["price"]));
 			Assert.NotEqual(teaId, Good("Чай").Id);
 			Assert.Equal("VARYING_ITEM", (string)Good("Чай").Data["type"]);
@@ -74,7 +78,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			Assert.Equal(pizzaId, Good("Маргарита").Id);
 			Assert.Equal(new[] { "25 см:450", "30 см:550", "35 см:650" }, Good("Маргарита").Data["variants"].Select(v => $"{v["name"]}:{(decimal)v["price"]}"));
 			var changes = Host.Uds.RequestLog().Skip(requests).Where(r => r.StartsWith("PUT /goods") || r.StartsWith("DELETE")).Select(r => r.Substring(0, r.IndexOf(' ', r.IndexOf(' ') + 1)));
-			Assert.Equal(new[] { $"DELETE /goods/{teaId}", $"DELETE /goods/{lemonadeId}", $"PUT /goods/{barId}", $"PUT /goods/{pizzaId}", $"PUT /goods/{morsId}" }.OrderBy(c => c), changes.OrderBy(c => c));
+			Assert.Equal(new[] { $"DELETE /goods/{teaId}", $"DELETE /goods/{lemonadeId}", $"PUT /goods/{barId}", $"PUT /goods/{pizzasId}", $"PUT /goods/{pizzaId}", $"PUT /goods/{morsId}" }.OrderBy(c => c), changes.OrderBy(c => c));
 		}
 
 		[Fact]
