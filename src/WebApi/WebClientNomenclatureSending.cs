@@ -19,6 +19,7 @@ namespace LormeDor.Plugin.Front.UDS.WebApi
         private readonly ProductEntityDeserializer _deserializer;
         private readonly string _source = "NomenclatureSendingWebClient";
         private readonly string _goodsEnpoint = "goods";
+        private readonly int _goodsPageSize = 50;
 
         public static WebClientNomenclatureSending Current => _instance ?? (_instance = new WebClientNomenclatureSending());
 
@@ -30,8 +31,7 @@ namespace LormeDor.Plugin.Front.UDS.WebApi
 
         /// <summary>
         /// Breadth-first walk of the category tree: the root call returns the top level, and each
-        /// dequeued category is queried for its children and products. Each category costs one
-        /// request.
+        /// dequeued category is queried for its children and products, a page at a time.
         /// </summary>
         public AllEntities GetAllEntities()
         {
@@ -45,20 +45,26 @@ namespace LormeDor.Plugin.Front.UDS.WebApi
             {
                 var dequeuedCategory = categories.Dequeue();
                 allCategories.Add(dequeuedCategory);
-                // Child requests ask for at most 50 entries per node, and no further pages are
-                // fetched.
-                responseContent = GetEntitiesByParentId(dequeuedCategory.OnSiteId);
-
-                foreach (var category in _deserializer.GetCategories(responseContent, dequeuedCategory.OnSiteId))
+                // Child requests ask for a page of entries per node; a full page is followed by the
+                // next one.
+                var offset = 0;
+                do
                 {
-                    categories.Enqueue(category);
+                    responseContent = GetEntitiesByParentId(dequeuedCategory.OnSiteId, offset);
+
+                    foreach (var category in _deserializer.GetCategories(responseContent, dequeuedCategory.OnSiteId))
+                    {
+                        categories.Enqueue(category);
+                    }
+
+                    var singleProducts = _deserializer.GetSingleProducts(responseContent, dequeuedCategory.OnSiteId);
+                    allSingleProducts.AddRange(singleProducts);
+
+                    var variantProducts = _deserializer.GetVariantProducts(responseContent, dequeuedCategory.OnSiteId);
+                    allVariantProducts.AddRange(variantProducts);
+                    offset += _goodsPageSize;
                 }
-
-                var singleProducts = _deserializer.GetSingleProducts(responseContent, dequeuedCategory.OnSiteId);
-                allSingleProducts.AddRange(singleProducts);
-
-                var variantProducts = _deserializer.GetVariantProducts(responseContent, dequeuedCategory.OnSiteId);
-                allVariantProducts.AddRange(variantProducts);
+                while (((JArray)JObject.Parse(responseContent)["rows"]).Count == _goodsPageSize);
             }
 
             return new AllEntities
@@ -193,7 +199,7 @@ namespace LormeDor.Plugin.Front.UDS.WebApi
             _udsWebClient.LogRequestInfo(_source, string.Empty, responseMessage);
         }
 
-        private string GetEntitiesByParentId(int? parentEntityId = null)
+        private string GetEntitiesByParentId(int? parentEntityId = null, int offset = 0)
         {
             HttpResponseMessage responseMessage;
 
@@ -203,7 +209,7 @@ namespace LormeDor.Plugin.Front.UDS.WebApi
             }
             else
             {
-                responseMessage = _udsWebClient.GetRequest($"{_goodsEnpoint}?nodeId={parentEntityId}&max=50");
+                responseMessage = _udsWebClient.GetRequest($"{_goodsEnpoint}?nodeId={parentEntityId}&max={_goodsPageSize}&offset={offset}");
             }
 
             if (!responseMessage.IsSuccessStatusCode)

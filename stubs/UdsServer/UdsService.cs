@@ -160,7 +160,7 @@ namespace UdsServer
 				case "GET orders" when segments.Length == 1: return NewOrders(query["state"]);
 				case "POST orders" when segments.Length == 2 && segments[1] == "processed": return Processed(json);
 				case "POST goods-orders" when segments.Length == 3 && segments[2] == "complete": return Complete(long.Parse(segments[1]));
-				case "GET goods" when segments.Length == 1: return GoodsList(query["nodeId"], query["max"]);
+				case "GET goods" when segments.Length == 1: return GoodsList(query["nodeId"], query["max"], query["offset"]);
 				case "POST goods" when segments.Length == 1: return AddGood(json);
 				case "PUT goods" when segments.Length == 2: return UpdateGood(int.Parse(segments[1]), json);
 				case "DELETE goods" when segments.Length == 2: return DeleteGood(int.Parse(segments[1]));
@@ -442,12 +442,13 @@ namespace UdsServer
 			["data"] = good.Data
 		};
 
-		private JObject GoodsList(string nodeId, string max)
+		private JObject GoodsList(string nodeId, string max, string offset)
 		{
 			int? parent = string.IsNullOrEmpty(nodeId) ? (int?)null : int.Parse(nodeId);
 			var rows = State.Goods.Where(g => g.NodeId == parent).ToList();
 			var limit = string.IsNullOrEmpty(max) ? rows.Count : int.Parse(max);
-			return new JObject { ["rows"] = new JArray(rows.Take(limit).Select(GoodJson)), ["total"] = rows.Count };
+			var skip = string.IsNullOrEmpty(offset) ? 0 : int.Parse(offset);
+			return new JObject { ["rows"] = new JArray(rows.Skip(skip).Take(limit).Select(GoodJson)), ["total"] = rows.Count };
 		}
 
 		private int Depth(int? nodeId)

@@ -82,6 +82,29 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 		}
 
 		[Fact]
+		public void MenuUpload_ReadsACategoryOfMoreThanAPage_PageByPage()
+		{
+			FirstUpload();
+			var pastry = new ProductGroup { Id = Guid.NewGuid(), Name = "Выпечка", ParentId = Group("Бар").Id, Data = T.Data };
+			var buns = Enumerable.Range(1, 51).Select(i => new Product { Id = Guid.NewGuid(), Name = $"Булочка {i}", GroupId = pastry.Id, Price = 50 }).ToArray();
+			T.Data.Groups.Add(pastry);
+			T.Data.Products.AddRange(buns);
+			try
+			{
+				new NomenclatureSender().Start();
+				new NomenclatureSender().Start();
+				Assert.Equal(51, Host.Uds.State.Goods.Count(g => g.NodeId == Good("Выпечка").Id));
+			}
+			finally
+			{
+				T.Data.Groups.Remove(pastry);
+				buns.ToList().ForEach(p => T.Data.Products.Remove(p));
+				new NomenclatureSender().Start();
+			}
+			Assert.Null(Good("Выпечка"));
+		}
+
+		[Fact]
 		public void MenuUpload_ReportsAndSkipsInvalidProducts_AndATooDeepCategory()
 		{
 			FirstUpload();
