@@ -17,9 +17,9 @@ namespace LormeDor.Plugin.Front.UDS.NomenclatureSendingService.Helpers
         {
             var imageId = GetImageId(iikoProduct, client);
 
-            // When the till product has no image, an empty string is still added to the image id
-            // list.
-            singleProduct.Data.ImageIds.Add(imageId);
+            // When the till product has no image, nothing is added to the image id list.
+            if (!string.IsNullOrEmpty(imageId))
+                singleProduct.Data.ImageIds.Add(imageId);
         }
 
         public static void FillVariantProductEntityWithImage(VariantProduct variantProduct,
@@ -28,7 +28,8 @@ namespace LormeDor.Plugin.Front.UDS.NomenclatureSendingService.Helpers
         {
             var imageId = GetImageId(iikoProduct, client);
 
-            variantProduct.Data.ImageIds.Add(imageId);
+            if (!string.IsNullOrEmpty(imageId))
+                variantProduct.Data.ImageIds.Add(imageId);
         }
 
         /// <summary>
