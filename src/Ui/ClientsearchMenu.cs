@@ -244,7 +244,7 @@ namespace LormeDor.Plugin.Front.UDS.Ui
 
             order = ExternalDataHelper.GetUpdatedOrder(order);
             // The phone slot is null, so a later refresh takes the code branch.
-            ExternalDataAddOrUpdate(order, operationService, ExternalDataOrdersSumCacheKey, (code, (PhoneInputDialogResult)null, order.ResultSum, clientInfo.Purchase.DiscountAmount));
+            ExternalDataAddOrUpdate(order, operationService, ExternalDataOrdersSumCacheKey, (code, (PhoneInputDialogResult)null, order.ResultSum, clientInfo?.Purchase.DiscountAmount ?? 0));
 
             order = ExternalDataHelper.GetUpdatedOrder(order);
             if (clientInfo != null)
