@@ -278,7 +278,7 @@ namespace LormeDor.Plugin.Front.UDS.Ui
             var clientInfo = WebClientBonusSystem.Current.GetClientInfoByCode(code, data.InitialResultSum, data.IgnorableProductsSum);
 
             order = ExternalDataHelper.GetUpdatedOrder(order);
-            ExternalDataAddOrUpdate(order, operationService, ExternalDataOrdersSumCacheKey, (code, (PhoneInputDialogResult)null, order.ResultSum, clientInfo.Purchase.DiscountAmount));
+            ExternalDataAddOrUpdate(order, operationService, ExternalDataOrdersSumCacheKey, (code, (PhoneInputDialogResult)null, order.ResultSum, clientInfo?.Purchase.DiscountAmount ?? 0));
 
             order = ExternalDataHelper.GetUpdatedOrder(order);
             if (clientInfo != null)
