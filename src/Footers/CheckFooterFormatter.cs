@@ -83,9 +83,9 @@ namespace LormeDor.Plugin.Front.UDS.Footers
 
 			alteredText.Replace(codeKeyWord, code);
 
-			// Only the hours component is used: 1 day 3 hours prints 3, and an expired voucher
+			// The whole hours left are used: 1 day 3 hours prints 27, and an expired voucher
 			// gives a negative value.
-			alteredText.Replace(hoursKeyWord, qrExpires.Hours.ToString());
+			alteredText.Replace(hoursKeyWord, ((int)qrExpires.TotalHours).ToString());
 
 			return new XElement("center", alteredText.ToString());
         }

@@ -99,7 +99,7 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 
 			var footer = CheckFooterFormatter.GetFooter("Код [code] на [hours] ч.\nСканируйте [qrCode] здесь", 5, "C1", "uds://qr/C1", TimeSpan.FromHours(26));
 			Assert.Equal(new[] { "center", "qrcode" }, footer.Elements().Select(e => e.Name.LocalName));
-			Assert.Equal("Код C1 на 2 ч.", footer.Elements().First().Value);
+			Assert.Equal("Код C1 на 26 ч.", footer.Elements().First().Value);
 			Assert.Equal("uds://qr/C1", footer.Elements().Last().Value);
 		}
 	}
