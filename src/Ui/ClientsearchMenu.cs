@@ -326,8 +326,9 @@ namespace LormeDor.Plugin.Front.UDS.Ui
             string codeCountryBegin3 = "8";
 
             // The order of these checks matters: "+8" must be tested before the 10-digit rule. A
-            // number starting with "7" is cut after its first character only.
-            if (phoneNumber.StartsWith(codeCountryBegin1))
+            // number starting with "7" or "8" is cut after its first character only, unless it has
+            // the 10 digits of a number without its country prefix.
+            if (phoneNumber.StartsWith(codeCountryBegin1) && phoneNumber.Length != 10)
             {
                 return codeCountry + phoneNumber.Substring(codeCountryBegin1.Length);
             }
@@ -335,7 +336,7 @@ namespace LormeDor.Plugin.Front.UDS.Ui
             {
                 return codeCountry + phoneNumber.Substring(codeCountryBegin2.Length);
             }
-            else if (phoneNumber.StartsWith(codeCountryBegin3))
+            else if (phoneNumber.StartsWith(codeCountryBegin3) && phoneNumber.Length != 10)
             {
                 return codeCountry + phoneNumber.Substring(codeCountryBegin3.Length);
             }
