@@ -192,9 +192,9 @@ namespace LormeDor.Plugin.Front.UDS.Ui
                 return;
             }
 
-            // The limit only blocks whole-number digits; the +N buttons and fractional entry
-            // bypass it.
-            if (_sum >= _maxSum) return;
+            // The limit only blocks whole-number digits that would take the sum past it; the +N
+            // buttons and fractional entry bypass it.
+            if (_sum * 10 + number > _maxSum) return;
 
             // Starting from zero the digit replaces the value, so 0 followed by 5 gives 5 rather
             // than 05.
