@@ -260,7 +260,7 @@ namespace LormeDor.Plugin.Front.UDS
 				sr.Read(array, 0, array.Length);
 
 				data = JsonConvert.DeserializeObject<UDSData>(
-					System.Text.Encoding.Default.GetString(array));
+					System.Text.Encoding.UTF8.GetString(array));
 			}
 
 			UdsData = data;
@@ -288,7 +288,7 @@ namespace LormeDor.Plugin.Front.UDS
 						sr.Read(array, 0, array.Length);
 
 						udsData = JsonConvert.DeserializeObject<UDSData>(
-							System.Text.Encoding.Default.GetString(array));
+							System.Text.Encoding.UTF8.GetString(array));
 					}
 
 					// Index 0 is "Да"; any other choice, including closing the chooser, leaves the

@@ -36,7 +36,7 @@ namespace LormeDor.Plugin.Front.UDS.WPFs
                         byte[] array = new byte[sr.Length];
                         sr.Read(array, 0, array.Length);
 
-                        data = JsonConvert.DeserializeObject<UDSData>(System.Text.Encoding.Default.GetString(array));
+                        data = JsonConvert.DeserializeObject<UDSData>(System.Text.Encoding.UTF8.GetString(array));
                     }
 
                     login.Text = data.Login;
