@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -54,7 +55,7 @@ namespace LormeDor.Plugin.Front.UDS.WebApi
             // gives "...&total=1500&skipLoyaltyTotal=300"; zero or negative leaves it out.
             string uri = AddIgnorableParamIfSumNotZero(
                 ignorableProductsSum, 
-                $"customers/find?code={code}&exchangeCode=true&total={orderSum}");
+                $"customers/find?code={code}&exchangeCode=true&total={orderSum.ToString(CultureInfo.InvariantCulture)}");
             HttpResponseMessage responseMessage = _webClient.GetRequest(uri);
             
             if (!responseMessage.IsSuccessStatusCode)
@@ -81,7 +82,7 @@ namespace LormeDor.Plugin.Front.UDS.WebApi
             var preparedPhone = phone.Replace("+", "%2B");
             string uri = AddIgnorableParamIfSumNotZero(
                 ignorableProductsSum, 
-                $"customers/find?phone={preparedPhone}&total={orderSum}");
+                $"customers/find?phone={preparedPhone}&total={orderSum.ToString(CultureInfo.InvariantCulture)}");
             HttpResponseMessage responseMessage = _webClient.GetRequest(uri);
             
             // Logged before the status check so failed phone lookups are recorded too.
@@ -191,7 +192,7 @@ namespace LormeDor.Plugin.Front.UDS.WebApi
         {
             if (ignorableProductsSum > decimal.Zero)
             {
-                return uri + $"&skipLoyaltyTotal={ignorableProductsSum}";
+                return uri + $"&skipLoyaltyTotal={ignorableProductsSum.ToString(CultureInfo.InvariantCulture)}";
             }
 
             return uri;

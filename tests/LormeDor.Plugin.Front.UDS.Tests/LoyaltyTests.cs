@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using Get.Component.ExternalDataComponent;
 using LormeDor.Plugin.Front.UDS.BonusSystemService;
@@ -60,6 +61,23 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			Assert.Equal(ClientSearch.ByPhoneNumber, bonus.ClientSearchData.SearchType);
 			Assert.Equal(Maria, bonus.ClientSearchData.SearchValue);
 			Assert.Equal(500m, Stored<OrderData>(order, OrderDataCache.OrdersDataCacheKey).InitialResultSum);
+		}
+
+		[Fact]
+		public void LookupByPhone_UnderACultureWithADecimalComma_SendsTheTotalWithADot()
+		{
+			var culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("ru-RU");
+			try
+			{
+				var order = NewOrder(("Сыр весовой", 0.333m));
+				PayByUds(order, "phone 89161234567");
+				Assert.Equal(399.6m, Bonus(order).PointsToWriteOff);
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+			}
 		}
 
 		[Fact]
