@@ -250,6 +250,13 @@ namespace LormeDor.Plugin.Front.UDS.Tests
 			PayRestAndClose(order);
 			WaitUntil(() => Requests("POST /operations ").Any(r => r.Contains("\"phone\":\"+79160000040\"")));
 			Assert.Equal(5m * 500 / 100, Guest("+79160000040").Points);
+
+			var withoutUser = T.OpenOrder(OrderServiceTypes.DeliveryByCourier, "+79160000041");
+			T.AddItem(withoutUser, T.FindProduct("Борщ"), 2);
+			withoutUser.Cashier = withoutUser.Waiter = null;
+			PayRestAndClose(withoutUser);
+			Assert.Contains(T.LogLines.ToArray(), l => l.Contains("Сохраните без оплаты для авторизации в UDS!"));
+			Assert.DoesNotContain(Requests("POST /operations "), r => r.Contains("+79160000041"));
 		}
 
 		[Fact]

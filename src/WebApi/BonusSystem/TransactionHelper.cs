@@ -67,6 +67,10 @@ namespace LormeDor.Plugin.Front.UDS.WebApi.BonusSystem {
             // property reads below throw.
             var deliveryOrder = order as IDeliveryOrder;
             var user = order.Cashier != null ? order.Cashier : order.Waiter;
+            // With neither a cashier nor a waiter the payment fails with the same message as above.
+            if ( user == null ) {
+                throw new PaymentActionFailedException( "Сохраните без оплаты для авторизации в UDS!" );
+            }
             return new TransactionRequest {
                 Nonce = order.Id.ToString(),
                 Participant = new Participants {
