@@ -47,14 +47,16 @@ namespace LormeDor.Plugin.Front.UDS.WebApi.BonusSystem {
                 TransactionId = transactionId
             };
 
-            // Read, modify and write each take the lock separately, so two concurrent Add or
-            // Remove calls can each write a list that lacks the other's change.
-            var currentTransactions = ReadFromFile();
-            var transactionToRemove = currentTransactions.Find( x => x.OrderId == orderId );
-            if ( transactionToRemove != null )
-                currentTransactions.Remove( transactionToRemove );
-            currentTransactions.Add( sentTransaction );
-            WriteToFile( currentTransactions );
+            // Read, modify and write run under one lock, so two concurrent Add or Remove calls
+            // cannot write a list that lacks the other's change.
+            lock ( _accessLock ) {
+                var currentTransactions = ReadFromFile();
+                var transactionToRemove = currentTransactions.Find( x => x.OrderId == orderId );
+                if ( transactionToRemove != null )
+                    currentTransactions.Remove( transactionToRemove );
+                currentTransactions.Add( sentTransaction );
+                WriteToFile( currentTransactions );
+            }
         }
 
         public SentTransactionData Get( Guid orderId ) {
@@ -63,13 +65,15 @@ namespace LormeDor.Plugin.Front.UDS.WebApi.BonusSystem {
         }
 
         public void Remove( Guid orderId ) {
-            var sentTransactions = ReadFromFile();
-            var transactionToRemove = sentTransactions.Find( x => x.OrderId == orderId );
-            // If no record matches, the lookup yields null and Remove(null) leaves the list
-            // unchanged, but the file is still rewritten.
-            sentTransactions.Remove( transactionToRemove );
+            lock ( _accessLock ) {
+                var sentTransactions = ReadFromFile();
+                var transactionToRemove = sentTransactions.Find( x => x.OrderId == orderId );
+                // If no record matches, the lookup yields null and Remove(null) leaves the list
+                // unchanged, but the file is still rewritten.
+                sentTransactions.Remove( transactionToRemove );
 
-            WriteToFile( sentTransactions );
+                WriteToFile( sentTransactions );
+            }
         }
 
         /// <summary>
