@@ -24,21 +24,23 @@ namespace LormeDor.Plugin.Front.UDS.WebApi.BonusSystem {
         }
 
         public void Add( Guid orderId ) {
-            // The Contains check keeps each id at most once. The list has no lock, so callers on
-            // other threads share it unguarded.
-            if ( !_sentDataOrders.Contains( orderId ) )
-                _sentDataOrders.Add( orderId );
+            // The Contains check keeps each id at most once. Each use of the list locks it, so
+            // callers on other threads share it safely.
+            lock ( _sentDataOrders ) {
+                if ( !_sentDataOrders.Contains( orderId ) )
+                    _sentDataOrders.Add( orderId );
+            }
         }
         public bool Contains( Guid orderId ) {
-            return _sentDataOrders.Contains( orderId );
+            lock ( _sentDataOrders ) return _sentDataOrders.Contains( orderId );
         }
 
         public void Remove( Guid orderId ) {
-            _sentDataOrders.Remove( orderId );
+            lock ( _sentDataOrders ) _sentDataOrders.Remove( orderId );
         }
 
         public void Clear() {
-            _sentDataOrders.Clear();
+            lock ( _sentDataOrders ) _sentDataOrders.Clear();
         }
     }
 }
