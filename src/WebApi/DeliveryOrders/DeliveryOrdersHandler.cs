@@ -164,7 +164,7 @@ namespace LormeDor.Plugin.Front.UDS.WebApi.DeliveryOrders
 
                     // Both a non-zero transaction ID and a returned order are required before the
                     // mapping is dropped and the transaction is recorded.
-                    if (closeDeliveryOrderResult.Transaction.TransactionId != 0 &&
+                    if ((closeDeliveryOrderResult.Transaction?.TransactionId ?? 0) != 0 &&
                         closeDeliveryOrderResult.UdsOrder != null)
                     {
                         // Removing the mapping means a repeated close event for this delivery
