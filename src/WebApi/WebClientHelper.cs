@@ -11,8 +11,7 @@ namespace LormeDor.Plugin.Front.UDS.WebApi
     {
         /// <summary>
         /// Always throws a WebException. When no error DTO is given, the response body is read
-        /// synchronously and parsed, so a body that is not JSON makes the parse throw before the
-        /// WebException.
+        /// synchronously and parsed; a body that is not JSON gives no service message.
         /// </summary>
         public static void ThrowWebException(string message, HttpResponseMessage response, string sourceData = null, ResponseErrorDto? responseError = null)
         {
@@ -20,8 +19,15 @@ namespace LormeDor.Plugin.Front.UDS.WebApi
             {
                 var contentString = response.Content.ReadAsStringAsync().Result;
 
-                var jObject = JObject.Parse(contentString);
-                responseError = JsonConvert.DeserializeObject<ResponseErrorDto>(contentString);
+                try
+                {
+                    var jObject = JObject.Parse(contentString);
+                    responseError = JsonConvert.DeserializeObject<ResponseErrorDto>(contentString);
+                }
+                catch (JsonReaderException)
+                {
+                    // An empty body or a gateway's error page is not JSON.
+                }
             }
 
             var finalMessageBuilder = new StringBuilder();
