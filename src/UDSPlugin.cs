@@ -58,14 +58,12 @@ namespace LormeDor.Plugin.Front.UDS
 
 		public void LogError(string source, string message, Exception ex)
 		{
-			var message1 = $"{message}\n{ex}\nInner Exception:\n{ex.InnerException}";
-			LogError(source, message1);
+			LogError(source, $"{message}\n{ex}\nInner Exception:\n{ex.InnerException}");
 		}
 
 		public void LogError(string source, string message)
 		{
-			var message1 = $"[{source}] {message}";
-			PluginContext.Log.Error(message1);
+			PluginContext.Log.Error($"[{source}] {message}");
 		}
 	}
 
