@@ -88,7 +88,7 @@ namespace LormeDor.Plugin.Front.UDS
 
 		private Timer _timerToCheckOrders;
 
-		public static bool IsMainCashe;
+		public static bool IsMainTerminal;
 
 		public static PaymentProcessor PaymentSystemUDS;
 
@@ -135,13 +135,13 @@ namespace LormeDor.Plugin.Front.UDS
 				GetUdsData();
 				if (UdsData != null)
 				{
-					IsMainCashe = PluginContext.Operations.GetHostTerminalSettings().IsMainTerminal;
+					IsMainTerminal = PluginContext.Operations.GetHostTerminalSettings().IsMainTerminal;
 
 					PaymentSystemUDS = new PaymentProcessor();
 
 					// Closed orders are processed only on the main terminal, so the same closed
 					// order is not handled once per cash desk.
-					if (IsMainCashe)
+					if (IsMainTerminal)
 					{
 						_subscriptions.Add(PluginContext.Notifications.OrderChanged
 							.Where(e => e.EventType != EntityEventType.Removed &&

@@ -314,7 +314,7 @@ namespace LormeDor.Plugin.Front.UDS.Processors
         {
             // Only the main cash register sends order data at payment time.
             if (BonusSystem.IsOrderWithClientUsesBonusSystem(order.Id) &&
-                !SentDataOrdersCache.Current.Contains(order.Id) && UDSPlugin.IsMainCashe)
+                !SentDataOrdersCache.Current.Contains(order.Id) && UDSPlugin.IsMainTerminal)
             {
                 ClosedOrderProcessor.ProcessOrderWithClientUsesBonusSystem(order);
             }
