@@ -30,19 +30,19 @@ namespace LormeDor.Plugin.Front.UDS.Exceptions
             switch (sourceException)
             {
                 case WebException webException:
-                    innerException = GetInnerExeption(webException);
+                    innerException = GetInnermostMessage(webException);
                     break;
                 case SocketException socketException:
-                    innerException = GetInnerExeption(socketException);
+                    innerException = GetInnermostMessage(socketException);
                     break;
                 case AggregateException aggregateException:
-                    innerException = GetInnerExeption(aggregateException);
+                    innerException = GetInnermostMessage(aggregateException);
                     break;
                 case HttpRequestException httpRequestException:
-                    innerException = GetInnerExeption(httpRequestException);
+                    innerException = GetInnermostMessage(httpRequestException);
                     break;
                 case UserDefinedException userDefinedException:
-                    innerException = GetInnerExeption(userDefinedException);
+                    innerException = GetInnermostMessage(userDefinedException);
                     break;
             }
 
@@ -67,11 +67,11 @@ namespace LormeDor.Plugin.Front.UDS.Exceptions
         /// Follows InnerException to the end of the chain and returns the last message, e.g. a
         /// wrapped socket error yields the socket text.
         /// </summary>
-        private static string GetInnerExeption(Exception ex)
+        private static string GetInnermostMessage(Exception ex)
         {
             if (ex.InnerException != null)
             {
-                return GetInnerExeption(ex.InnerException);
+                return GetInnermostMessage(ex.InnerException);
             }
 
             return ex.Message;
