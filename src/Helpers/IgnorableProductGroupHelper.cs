@@ -169,9 +169,9 @@ namespace LormeDor.Plugin.Front.UDS.Helpers
                 
                 // Settings are re-read for every group. The comparison uses the Guid's default
                 // string form, so ids in the settings must use that exact format.
-                var ggroups = AppSettings.Default.SkipProductsGroups.Cast<string>().ToList();
+                var skipProductsGroups = AppSettings.Default.SkipProductsGroups.Cast<string>().ToList();
                 
-                if (ggroups.Any(x => x == group.Id.ToString()))
+                if (skipProductsGroups.Any(x => x == group.Id.ToString()))
                 {
                     _ignorableGroupsIds.Add(group.Id);
                     _ignorableProductIds.AddRange(group.GetChildProducts().Select(x => x.Id));
