@@ -73,8 +73,8 @@ namespace LormeDor.Plugin.Front.UDS.Helpers
 
             sb.AppendLine("Список блюд для добавления стоимости доставки:");
 
-            foreach (var type in products)
-                sb.Append(type.Name).Append(" - ").Append(type.Id).AppendLine();
+            foreach (var product in products)
+                sb.Append(product.Name).Append(" - ").Append(product.Id).AppendLine();
 
             PluginLogger.Current.LogInfo("", sb.ToString());
         }
