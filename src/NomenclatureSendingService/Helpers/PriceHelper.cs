@@ -15,8 +15,7 @@ namespace LormeDor.Plugin.Front.UDS.NomenclatureSendingService.Helpers
             {
                 return false;
             }
-            decimal roundPrice = MathHelper.Truncate(priceToCheck, 2);
-            roundedPrice = roundPrice;
+            roundedPrice = MathHelper.Truncate(priceToCheck, 2);
             return true;
         }
 
@@ -29,9 +28,8 @@ namespace LormeDor.Plugin.Front.UDS.NomenclatureSendingService.Helpers
             }
             // Turns a per-kilogram or per-litre price into a per-gram or per-millilitre price,
             // e.g. 450 / 1000 = 0.45, kept to five decimals.
-            decimal pricePerKilogramOrLitre = sourcePrice / gramMililitreCoefficient;
-            decimal roundPrice = MathHelper.Truncate(pricePerKilogramOrLitre, 5);
-            roundedPrice = roundPrice;
+            decimal pricePerGramOrMillilitre = sourcePrice / gramMililitreCoefficient;
+            roundedPrice = MathHelper.Truncate(pricePerGramOrMillilitre, 5);
             return true;
         }
     }

@@ -139,9 +139,9 @@ namespace LormeDor.Plugin.Front.UDS.NomenclatureSendingService.Helpers
                     // consistent.
                     productParams.MinQuantity = sourceMinQuantity * gramMililitreCoefficient;
                     productParams.Increment = sourceIncrement * gramMililitreCoefficient;
-                    if (PriceHelper.TryGetPriceWithWeightCoefficient(sourcePrice, gramMililitreCoefficient, out var priceWith100GramDivider))
+                    if (PriceHelper.TryGetPriceWithWeightCoefficient(sourcePrice, gramMililitreCoefficient, out var pricePerGramOrMillilitre))
                     {
-                        productParams.Price = priceWith100GramDivider;
+                        productParams.Price = pricePerGramOrMillilitre;
                     }
                     else
                     {
