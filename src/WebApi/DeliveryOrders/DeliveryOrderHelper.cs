@@ -189,23 +189,23 @@ namespace LormeDor.Plugin.Front.UDS.WebApi.DeliveryOrders
                 foreach (var item in udsOrder.Order.Items)
                 {
                     //Потому что так в iiko
-                    var guids = Guid.Parse(item.ExternalId);
+                    var productId = Guid.Parse(item.ExternalId);
 
-                    if (guids == Guid.Empty)
+                    if (productId == Guid.Empty)
                     {
-                        var message = $"Product \"{item.Name}\" id ({guids}) is invalid ";
+                        var message = $"Product \"{item.Name}\" id ({productId}) is invalid ";
 
                         PluginContext.Log.Error(message);
                         throw new ArgumentException($"Can't create delivery order:\n{message}");
                     }
 
-                    var product = PluginContext.Operations.GetProductById(guids);
+                    var product = PluginContext.Operations.GetProductById(productId);
 
 
                     if (product == null)
                     {
                         var message =
-                            $"Didn't find product \"{item.Name}\" in iiko by id ({guids}).";
+                            $"Didn't find product \"{item.Name}\" in iiko by id ({productId}).";
 
                         PluginContext.Log.Error(message);
                         throw new ArgumentException($"Can't create delivery order:\n{message}");
