@@ -418,11 +418,11 @@ namespace LormeDor.Plugin.Front.UDS.WebApi.DeliveryOrders
                     session.AddPreliminaryPaymentItem(uds, null, paymentType, deliveryStub);
                 }
 
-                var guid = IikoHelper.GetCredentials();
+                var credentials = IikoHelper.GetCredentials();
 
                 // All edits are applied in one submit. Any earlier throw skips this step, so
                 // nothing partial reaches the terminal.
-                var deliveryOrder = PluginContext.Operations.SubmitChanges(guid, session).Get(deliveryStub);
+                var deliveryOrder = PluginContext.Operations.SubmitChanges(credentials, session).Get(deliveryStub);
 
                 PluginContext.Log.Info(
                     $"Delivery order was created, UDS id {udsOrder.Id}, iiko number {deliveryOrder.Number}");
