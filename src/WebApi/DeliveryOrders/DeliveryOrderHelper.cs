@@ -249,7 +249,7 @@ namespace LormeDor.Plugin.Front.UDS.WebApi.DeliveryOrders
                         }
                         else
                         {
-                            session.AddOrderProductItem((decimal)item.Qty, product, deliveryStub, guestStub, size, -1, item.Price);
+                            session.AddOrderProductItem(item.Qty, product, deliveryStub, guestStub, size, -1, item.Price);
                         }
                     }
                     else
@@ -261,7 +261,7 @@ namespace LormeDor.Plugin.Front.UDS.WebApi.DeliveryOrders
 
                         session.AddPrimaryComponent(product, deliveryStub, orderCompoundItem, item.Price);
 
-                        session.ChangeOrderCookingItemAmount((decimal)item.Qty, orderCompoundItem, deliveryStub);
+                        session.ChangeOrderCookingItemAmount(item.Qty, orderCompoundItem, deliveryStub);
                     }
                 }
 
