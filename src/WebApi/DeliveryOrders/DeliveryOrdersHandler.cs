@@ -158,9 +158,9 @@ namespace LormeDor.Plugin.Front.UDS.WebApi.DeliveryOrders
                 deliveryOrder = PluginContext.Operations.GetDeliveryOrderById(deliveryOrder.Id);
 
                 // Only orders that have a stored service ID are completed; others are ignored.
-                if (DeliveryOrderHelper.UdsOrderIikoOrderIdMapCache.TryGetById(deliveryOrder.DeliveryId, out var udsIdFromSql))
+                if (DeliveryOrderHelper.UdsOrderIikoOrderIdMapCache.TryGetById(deliveryOrder.DeliveryId, out var udsOrderId))
                 {
-                    var closeDeliveryOrderResult = CompleteDeliveryOrder(udsIdFromSql);
+                    var closeDeliveryOrderResult = CompleteDeliveryOrder(udsOrderId);
 
                     // Both a non-zero transaction ID and a returned order are required before the
                     // mapping is dropped and the transaction is recorded.
