@@ -101,9 +101,9 @@ namespace LormeDor.Plugin.Front.UDS.WebApi
         {
             // Credentials are sent as Base64 of "login:password" in ASCII, so non-ASCII characters
             // in either become '?'.
-            var byteArrayAuth = Convert
+            var base64Credentials = Convert
                 .ToBase64String(Encoding.ASCII.GetBytes($"{UDSPlugin.UdsData.Login}:{UDSPlugin.UdsData.Password}"));
-            return new AuthenticationHeaderValue("Basic", byteArrayAuth);
+            return new AuthenticationHeaderValue("Basic", base64Credentials);
         }
     }
 }
