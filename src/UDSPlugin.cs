@@ -371,9 +371,9 @@ namespace LormeDor.Plugin.Front.UDS
 				// The type argument must match the tuple stored under this key by
 				// ClientSearchMenu.
 				UdsExternalDataHelper
-					.ExternalDataDelete<(string CrmClientId,
-						PhoneInputDialogResult SelectedPhone, decimal
-						AvailableBonusSumToPay, decimal BonusSumToPay)>(obj.Item1,
+					.ExternalDataDelete<(string code,
+						PhoneInputDialogResult phoneInputResult, decimal
+						orderSum, decimal discountAmount)>(obj.Item1,
 						obj.Item2, ClientSearchMenu.ExternalDataOrdersSumCacheKey);
 			}
 		}

@@ -105,7 +105,7 @@ namespace LormeDor.Plugin.Front.UDS.Processors
             try
             {
                 order = order.GetUpdatedOrder();
-                if (order.ExternalDataTryGetByKey(ClientSearchMenu.ExternalDataOrdersSumCacheKey, out (string phoneString, PhoneInputDialogResult result, decimal selectedBonuses, decimal selcectedDiscount) data))
+                if (order.ExternalDataTryGetByKey(ClientSearchMenu.ExternalDataOrdersSumCacheKey, out (string code, PhoneInputDialogResult phoneInputResult, decimal orderSum, decimal discountAmount) data))
                 {
                     try
                     {
@@ -118,14 +118,14 @@ namespace LormeDor.Plugin.Front.UDS.Processors
                         viewManager.ShowErrorPopup("Невозможно повторно добавить гостя в заказ, информация о госте будет удалена, выйдите из заказа и повторите попытку!");
                         if (order.ExternalDataContains(OrderBonusesCache.ExternalDataOrdersBonusCache))
                         {
-                            UdsExternalDataHelper.ExternalDataDelete<(string phoneString, PhoneInputDialogResult result, decimal selectedBonuses, decimal selcectedDiscount)>(order, operationService, OrderBonusesCache.ExternalDataOrdersBonusCache);
+                            UdsExternalDataHelper.ExternalDataDelete<(string code, PhoneInputDialogResult phoneInputResult, decimal orderSum, decimal discountAmount)>(order, operationService, OrderBonusesCache.ExternalDataOrdersBonusCache);
                         }
                         // Each edit changes the order, so the order is re-read before the next
                         // operation. A stale copy can be rejected as modified.
                         order = order.GetUpdatedOrder();
                         if (order.ExternalDataContains(ClientSearchMenu.ExternalDataOrdersSumCacheKey))
                         {
-                            UdsExternalDataHelper.ExternalDataDelete<(string phoneString, PhoneInputDialogResult result, decimal selectedBonuses, decimal selcectedDiscount)>(order, operationService, ClientSearchMenu.ExternalDataOrdersSumCacheKey);
+                            UdsExternalDataHelper.ExternalDataDelete<(string code, PhoneInputDialogResult phoneInputResult, decimal orderSum, decimal discountAmount)>(order, operationService, ClientSearchMenu.ExternalDataOrdersSumCacheKey);
                         }
                         throw new PaymentActionFailedException("Для корректного назначения баллов в UDS, удалите скидку и повторите попытку!");
                     }
