@@ -87,8 +87,8 @@ namespace LormeDor.Plugin.Front.UDS.NomenclatureSendingService.Helpers
             return new IikoGroup
             {
                 Id = group.Id,
-                Name = TextHelper.Trim(@group.Name),
-                ParentId = @group.TryGetParent()?.Id,
+                Name = TextHelper.Trim(group.Name),
+                ParentId = group.TryGetParent()?.Id,
                 Products = childProductsWithMeasurementDescriptions
             };
         }
