@@ -13,7 +13,7 @@ namespace LormeDor.Plugin.Front.UDS.WebApi
         /// Always throws a WebException. When no error DTO is given, the response body is read
         /// synchronously and parsed; a body that is not JSON gives no service message.
         /// </summary>
-        public static void ThrowWebException(string message, HttpResponseMessage response, string sourceData = null, ResponseErrorDto? responseError = null)
+        public static void ThrowWebException(string message, HttpResponseMessage response, string sourceData = null, ResponseErrorDto responseError = null)
         {
             if (responseError == null)
             {

@@ -11,7 +11,7 @@ namespace LormeDor.Plugin.Front.UDS.WebApi
     {
         private readonly HttpClient _httpClient;
 
-        private static WebClientImageHosting? _instance;
+        private static WebClientImageHosting _instance;
         public static WebClientImageHosting Current => _instance ?? (_instance = new WebClientImageHosting());
 
         private WebClientImageHosting()

@@ -14,7 +14,7 @@ namespace LormeDor.Plugin.Front.UDS.WebApi
     /// </summary>
     public class WebClientNomenclatureSending
     {
-        private static WebClientNomenclatureSending? _instance;
+        private static WebClientNomenclatureSending _instance;
         private readonly WebUdsBase _udsWebClient;
         private readonly ProductEntityDeserializer _deserializer;
         private readonly string _source = "NomenclatureSendingWebClient";
