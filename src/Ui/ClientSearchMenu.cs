@@ -48,9 +48,9 @@ namespace LormeDor.Plugin.Front.UDS.Ui
                 // Example: cached sum 1000, current ResultSum 1000.50 gives 0.50, which is within
                 // ±1, so nothing is recalculated; a current sum of 1002 gives 2, which triggers
                 // recalculation.
-                var sum = (currentOrder.ResultSum - orderResultFromCache.Item3);
+                var sumChange = (currentOrder.ResultSum - orderResultFromCache.Item3);
 
-                if (sum < -1 || sum > 1)
+                if (sumChange < -1 || sumChange > 1)
                 {
                     // The existing loyalty discount is removed first so that the new lookup sees
                     // the order total without it. When called from payment collection, the
